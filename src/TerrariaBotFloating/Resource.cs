@@ -1,0 +1,9 @@
+/*
+ * Exposes generated Android resource constants under the app's namespace.
+ */
+namespace TerrariaBotFloating
+{
+    public class Resource : global::_Microsoft.Android.Resource.Designer.ResourceConstant
+    {
+    }
+}
