@@ -51,6 +51,7 @@ namespace TerrariaBot
         bool _mineSnake, _mineLockOre;
         int _mineDir, _manualMineDir, _mineTick, _handSlot;
         readonly ConcurrentQueue<(int x, int y, bool axe)> _blastQueue = new();
+        (float, float)? _pendingTp;
 
         public Bot(string host, int port, string name, string pass)
         {
@@ -101,26 +102,190 @@ namespace TerrariaBot
             if (!_blastQueue.Any(b => b.x == x && b.y == y)) _blastQueue.Enqueue((x, y, axe));
         }
 
+        /// <summary>
+        /// 存活主循环：50ms 一帧，直到 seconds 秒（返回 true）、断线或被踢（返回 false）。
+        /// 收包线程只负责排队，包在帧内处理，地图与玩家表只在本线程改动。
+        /// </summary>
         bool KeepAlive(byte myId, float x, float y, int seconds)
         {
             _myPid = myId;
-            _tcp.ReceiveTimeout = 500;
-            var end = DateTime.UtcNow.AddSeconds(seconds);
-            while (DateTime.UtcNow < end)
+            _tcp.ReceiveTimeout = 0;
+            var inbox = new ConcurrentQueue<(byte type, byte[] payload)>();
+            bool dropped = false, faceRight = true;
+            new Thread(() =>
             {
-                try
+                try { while (true) { var (t, p) = Proto.ReadPacket(_br); if (p == null) break; inbox.Enqueue((t, p)); } }
+                catch { /* 连接已断开 */ }
+                dropped = true;
+            }) { IsBackground = true }.Start();
+
+            var clock = System.Diagnostics.Stopwatch.StartNew();
+            try
+            {
+                for (long frame = 0; clock.Elapsed.TotalSeconds < seconds; frame++)
                 {
-                    var (type, payload) = Proto.ReadPacket(_br);
-                    if (payload == null) return false;
-                    if (type == 2) { Console.WriteLine($"[{_name}] ⚠\uFE0F 被踢: " + ReadNetworkText(payload)); return false; }
+                    bool gone = dropped;
+                    while (inbox.TryDequeue(out var pk))
+                    {
+                        if (pk.type == 2) { Console.WriteLine($"[{_name}] ⚠\uFE0F 被踢: " + ReadNetworkText(pk.payload)); return false; }
+                        HandlePacket(pk.type, pk.payload);
+                    }
+                    if (gone) { Console.WriteLine($"[{_name}] ⚠\uFE0F 连接断开"); return false; }
+
+                    string mode;
+                    lock (_stateLock)
+                    {
+                        mode = _mode;
+                        if (_pendingTp is (float tpx, float tpy)) { x = tpx; y = tpy; _vx = _vy = 0; _pendingTp = null; }
+                    }
+                    PrefetchSections(x, y, Math.Sign(_vx));
+                    float move = 0; bool jump = false, down = false;
+                    // 身体所在区块未加载：原地等待，不掉进未知地图
+                    if (IsLocalUnknown(x, y)) _vx = _vy = 0;
+                    else
+                    {
+                        if (mode == "follow") move = FollowInput(x, y, out jump, out down);
+                        PhysicsStep(move, 1f, jump, down, ref x, ref y);
+                    }
+                    if (move != 0) faceRight = move > 0;
+                    byte control = (byte)((down ? 2 : 0) | (move < 0 ? 4 : 0) | (move > 0 ? 8 : 0) | (_jumpHeld ? 16 : 0) | (faceRight ? 64 : 0));
+                    Send(13, w =>
+                    {
+                        w.Write((byte)_myPid); w.Write(control); w.Write((byte)4); w.Write((byte)0); w.Write((byte)0); w.Write((byte)_handSlot);
+                        w.Write(x); w.Write(y); w.Write(_vx); w.Write(_vy);
+                    });
+                    if (frame % 20 == 0) EmitState(x, y);
+                    Thread.Sleep((int)Math.Max(0, (frame + 1) * 50 - clock.ElapsedMilliseconds));
                 }
-                catch (IOException e) when (e.InnerException is SocketException { SocketErrorCode: SocketError.TimedOut }) { }
-                catch { Console.WriteLine($"[{_name}] 连接断开"); return false; }
+            }
+            catch (Exception e) when (e is IOException or ObjectDisposedException)
+            {
+                Console.WriteLine($"[{_name}] ⚠\uFE0F 连接断开");
+                return false;
             }
             return true;
         }
 
-        public void ReceiveCommand(string cmd, string? author) => Console.WriteLine($"[{_name}] ❓ 未知命令: {cmd}");
+        /// <summary>处理一个服务器包，更新地图、其他玩家、本人血量/槽位/Buff，聊天交给 CheckCommand。</summary>
+        void HandlePacket(byte type, byte[] payload)
+        {
+            using var r = new BinaryReader(new MemoryStream(payload));
+            try
+            {
+                switch (type)
+                {
+                    case 10:
+                        _map.UpdateFromSection(payload);
+                        break;
+                    case 4:
+                    {
+                        int id = r.ReadByte();
+                        r.ReadBytes(7);
+                        string name = Proto.ReadString(r);
+                        if (id != _myPid) _players.AddOrUpdate(id, (name, 0f, 0f), (_, p) => (name, p.x, p.y));
+                        break;
+                    }
+                    case 13:
+                    {
+                        int id = r.ReadByte();
+                        r.ReadBytes(5);
+                        float px = r.ReadSingle(), py = r.ReadSingle();
+                        if (id != _myPid) _players.AddOrUpdate(id, (null, px, py), (_, p) => (p.name, px, py));
+                        break;
+                    }
+                    case 14:
+                    {
+                        int id = r.ReadByte();
+                        if (r.ReadByte() == 0) _players.TryRemove(id, out _);
+                        break;
+                    }
+                    case 16:
+                        if (r.ReadByte() == _myPid) { _life = r.ReadInt16(); _maxLife = r.ReadInt16(); }
+                        break;
+                    case 5:
+                        if (r.ReadByte() == _myPid) { int slot = r.ReadInt16(); r.ReadBytes(3); _serverSlots[slot] = r.ReadInt16(); }
+                        break;
+                    case 50:
+                        if (r.ReadByte() == _myPid)
+                        {
+                            var buffs = new List<int>();
+                            while (r.BaseStream.Position + 2 <= payload.Length) { int b = r.ReadUInt16(); if (b > 0) buffs.Add(b); }
+                            _buffs = buffs;
+                        }
+                        break;
+                    case 82:
+                    {
+                        r.ReadUInt16();
+                        int author = r.ReadByte();
+                        string text = ReadNetworkTextLenient(r);
+                        CheckCommand(text, _players.TryGetValue(author, out var p) ? p.name : null);
+                        break;
+                    }
+                }
+            }
+            catch (EndOfStreamException) { /* 包体不完整，忽略 */ }
+        }
+
+        (string? name, float x, float y) FindPlayer(string? name) =>
+            _players.Values.FirstOrDefault(p => p.name != null && string.Equals(p.name, name, StringComparison.OrdinalIgnoreCase));
+
+        /// <summary>跟随：走向目标；前方齐身高有实心墙或目标在上方时跳，目标在下方时按下；两格内站定。</summary>
+        float FollowInput(float x, float y, out bool jump, out bool down)
+        {
+            string target;
+            lock (_stateLock) target = _targetText;
+            var p = FindPlayer(target);
+            jump = down = false;
+            if (p.name == null) return 0;
+            float dx = p.x - x, dy = p.y - y;
+            down = dy > 48;
+            jump = dy < -48;
+            if (Math.Abs(dx) <= 32) return 0;
+            int dir = dx < 0 ? -1 : 1;
+            int fx = (int)((x + 10 + dir * 16) / 16);
+            jump |= IsSolid(fx, (int)(y / 16)) || IsSolid(fx, (int)((y + 21) / 16));
+            return dir;
+        }
+
+        /// <summary>聊天/面板命令：首个英文单词决定动作，未指定玩家时默认发命令的人，再默认主人。</summary>
+        public void ReceiveCommand(string cmd, string? author)
+        {
+            string[] words = cmd.Trim().Split(' ', StringSplitOptions.RemoveEmptyEntries);
+            if (words.Length == 0) return;
+            string? who = words.Length > 1 ? string.Join(' ', words[1..]) : author ?? Owner;
+            switch (words[0].ToLowerInvariant())
+            {
+                case "follow":
+                    lock (_stateLock) { _mode = "follow"; _targetText = who ?? ""; }
+                    Console.WriteLine($"[{_name}] 👣 跟随 {who}");
+                    break;
+                case "stop":
+                    lock (_stateLock) { _mode = "idle"; _targetText = ""; }
+                    _blastQueue.Clear();
+                    _oreTarget = null;
+                    Console.WriteLine($"[{_name}] ⏹ 停止，待机");
+                    break;
+                case "tp":
+                    var p = FindPlayer(who);
+                    if (p.name == null) { Console.WriteLine($"[{_name}] ❓ 找不到玩家 {who}"); break; }
+                    TeleportTo(p.x, p.y);
+                    Console.WriteLine($"[{_name}] ✨ 传送到 {p.name} @({(int)p.x},{(int)p.y})");
+                    break;
+                case "home":
+                    TeleportTo(_spawnPX, _spawnPY);
+                    Console.WriteLine($"[{_name}] 🏠 传送回出生点");
+                    break;
+                default:
+                    Console.WriteLine($"[{_name}] ❓ 未知命令: {cmd}");
+                    break;
+            }
+        }
+
+        void TeleportTo(float tx, float ty)
+        {
+            SendTeleport(tx, ty);
+            lock (_stateLock) _pendingTp = (tx, ty);
+        }
 
         // ── 自動ホーミング ──
         // GuideToOre: 目的の鉱石 (_oreTarget) へ向かう移動方向を返す。

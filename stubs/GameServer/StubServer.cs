@@ -2,6 +2,8 @@
  * Stand-in for the game's server, not a rebuild of it: it answers the handshake as Bot.Join
  * expects, holds a small generated world, answers section requests with type-10 sections in the
  * format of shared/PROTOCOL.md, streams a few NPCs and logs what the bot sends, one line each.
+ * Say and Move play other players (made known next to the spawn), which the bot can follow and
+ * take chat commands from; the bot's positions and teleports are recorded for the tests.
  */
 using System.Collections.Concurrent;
 using System.IO.Compression;
@@ -25,6 +27,9 @@ public sealed class StubServer : IDisposable
         (3, (SpawnX + 4) * 16f, SpawnY * 16f - 42f), (22, (SpawnX - 3) * 16f, SpawnY * 16f - 42f), (46, (SpawnX + 2) * 16f, SpawnY * 16f - 42f),
     };
     public readonly ConcurrentQueue<string> Lines = new();
+    // 机器人上报的最新位置（按名字）与传送记录
+    public readonly ConcurrentDictionary<string, (float x, float y)> Positions = new();
+    public readonly ConcurrentQueue<(string name, float x, float y)> Teleports = new();
     /// <summary>设置后，握手时以此理由踢出客户端（type 2）。</summary>
     public string? KickReason { get; set; }
 
@@ -33,6 +38,8 @@ public sealed class StubServer : IDisposable
     readonly bool _ssc;
     readonly ConcurrentDictionary<int, Client> _clients = new();
     int _nextId;
+    // 扮演的其他玩家：名字 → (id, 像素坐标)
+    readonly ConcurrentDictionary<string, (int id, float x, float y)> _others = new();
 
     sealed class Client(TcpClient tcp, int id)
     {
@@ -40,6 +47,7 @@ public sealed class StubServer : IDisposable
         public readonly BinaryWriter Writer = new(tcp.GetStream());
         public readonly int Id = id;
         public string Name = "?";
+        public bool Spawned;
         public Timer? NpcTimer;
     }
 
@@ -147,12 +155,67 @@ public sealed class StubServer : IDisposable
             case 12:
                 r.ReadByte();
                 Log($"{c.Name} 出生 @({r.ReadInt16()},{r.ReadInt16()})");
+                c.Spawned = true;
+                foreach (var (name, o) in _others) { SendPlayerInfo(c, o.id, name); SendPlayerMove(c, o.id, o.x, o.y); }
+                break;
+            case 13:
+                r.ReadBytes(6);
+                Positions[c.Name] = (r.ReadSingle(), r.ReadSingle());
+                break;
+            case 65:
+                r.ReadBytes(3);
+                var tp = (c.Name, r.ReadSingle(), r.ReadSingle());
+                Teleports.Enqueue(tp);
+                Log($"{c.Name} 传送 @({tp.Item2},{tp.Item3})");
                 break;
             case 82:
                 r.ReadUInt16(); Proto.ReadString(r);
                 Log($"{c.Name} 聊天: {Proto.ReadString(r)}");
                 break;
         }
+    }
+
+    static void SendPlayerInfo(Client c, int id, string name) => Send(c, 4, w =>
+    {
+        w.Write((byte)id); w.Write((byte)0); w.Write((byte)0); w.Write(0f); w.Write((byte)0); Proto.WriteString(w, name);
+    });
+
+    static void SendPlayerMove(Client c, int id, float x, float y) => Send(c, 13, w =>
+    {
+        w.Write((byte)id); w.Write(new byte[5]); w.Write(x); w.Write(y);
+    });
+
+    void Broadcast(Action<Client> send)
+    {
+        foreach (var c in _clients.Values.Where(c => c.Spawned))
+            try { send(c); } catch { /* 该连接已断开 */ }
+    }
+
+    // 第一次出现的玩家站在出生点左边 3 格，并告知各机器人
+    (int id, float x, float y) Other(string player) => _others.GetOrAdd(player, name =>
+    {
+        var o = (200 + _others.Count, (SpawnX - 3) * 16f, SpawnY * 16f - 42f);
+        Broadcast(c => { SendPlayerInfo(c, o.Item1, name); SendPlayerMove(c, o.Item1, o.Item2, o.Item3); });
+        return o;
+    });
+
+    /// <summary>玩家 player 发一条聊天（82 号包）。</summary>
+    public void Say(string player, string text)
+    {
+        int id = Other(player).id;
+        Log($"{player} 说: {text}");
+        Broadcast(c => Send(c, 82, w =>
+        {
+            w.Write((ushort)1); w.Write((byte)id); w.Write((byte)0); Proto.WriteString(w, text); w.Write(new byte[3]);
+        }));
+    }
+
+    /// <summary>玩家 player 移动到站在 (tileX, tileY) 格上的位置。</summary>
+    public void Move(string player, int tileX, int tileY)
+    {
+        var o = _others[player] = Other(player) with { x = tileX * 16f, y = tileY * 16f - 42f };
+        Log($"{player} 移动到 ({tileX},{tileY})");
+        Broadcast(c => SendPlayerMove(c, o.id, o.x, o.y));
     }
 
     // 与 Bot.Join 的读取顺序一致；最后的标志字节 bit 64 = SSC
