@@ -52,6 +52,11 @@ namespace TerrariaBot
         int _mineDir, _manualMineDir, _mineTick, _handSlot;
         readonly ConcurrentQueue<(int x, int y, bool axe)> _blastQueue = new();
         (float, float)? _pendingTp;
+        int _snakeStuck;
+        // 附近 NPC：id → (类型, 像素坐标)
+        readonly Dictionary<int, (int type, float x, float y)> _npcs = new();
+        const float StrikeReach = 80f;
+        const short StrikeDamage = 30;
 
         public Bot(string host, int port, string name, string pass)
         {
@@ -112,6 +117,7 @@ namespace TerrariaBot
             _tcp.ReceiveTimeout = 0;
             var inbox = new ConcurrentQueue<(byte type, byte[] payload)>();
             bool dropped = false, faceRight = true;
+            int walkDir = 1, walkTicksLeft = 0;
             new Thread(() =>
             {
                 try { while (true) { var (t, p) = Proto.ReadPacket(_br); if (p == null) break; inbox.Enqueue((t, p)); } }
@@ -145,8 +151,17 @@ namespace TerrariaBot
                     else
                     {
                         if (mode == "follow") move = FollowInput(x, y, out jump, out down);
+                        else if (mode == "mine") move = MineTick(x, y, out down);
+                        else if (mode == "chop")
+                        {
+                            _mineTick++;
+                            ChopTick(ref x, ref y, ref walkDir, ref walkTicksLeft);
+                            if (_blastQueue.IsEmpty) { move = walkDir; walkTicksLeft--; }
+                        }
                         PhysicsStep(move, 1f, jump, down, ref x, ref y);
                     }
+                    if (frame % 3 == 0) BlastOne();
+                    if (frame % 10 == 0) StrikeNearest(x, y);
                     if (move != 0) faceRight = move > 0;
                     byte control = (byte)((down ? 2 : 0) | (move < 0 ? 4 : 0) | (move > 0 ? 8 : 0) | (_jumpHeld ? 16 : 0) | (faceRight ? 64 : 0));
                     Send(13, w =>
@@ -213,6 +228,18 @@ namespace TerrariaBot
                             _buffs = buffs;
                         }
                         break;
+                    case 23:
+                    {
+                        int id = r.ReadInt16();
+                        float nx = r.ReadSingle(), ny = r.ReadSingle();
+                        r.ReadBytes(10);
+                        byte flags1 = r.ReadByte();
+                        r.ReadByte();
+                        for (int bit = 4; bit <= 32; bit <<= 1) if ((flags1 & bit) != 0) r.ReadSingle();
+                        int npcType = r.ReadInt16();
+                        if (npcType == 0) _npcs.Remove(id); else _npcs[id] = (npcType, nx, ny);
+                        break;
+                    }
                     case 82:
                     {
                         r.ReadUInt16();
@@ -271,6 +298,30 @@ namespace TerrariaBot
                     TeleportTo(p.x, p.y);
                     Console.WriteLine($"[{_name}] ✨ 传送到 {p.name} @({(int)p.x},{(int)p.y})");
                     break;
+                case "mine":
+                    if (words.Length > 1 && words[1] == "snake")
+                    {
+                        _mineSnake = true;
+                        if (_mineDir is not (1 or 2)) _mineDir = 2;
+                        Console.WriteLine($"[{_name}] 🐍 蛇形挖矿，先{MineDirName(_mineDir)}");
+                    }
+                    else
+                    {
+                        _mineSnake = false;
+                        _manualMineDir = _mineDir = words.Length > 1 && int.TryParse(words[1], out int d) && d is >= 0 and <= 4 ? d : 0;
+                        Console.WriteLine($"[{_name}] ⛏ 挖矿：{MineDirName(_mineDir)}");
+                    }
+                    lock (_stateLock) { _mode = "mine"; _targetText = ""; }
+                    break;
+                case "ore":
+                    _mineLockOre = words.Length > 1 && words[1].Equals("on", StringComparison.OrdinalIgnoreCase);
+                    if (!_mineLockOre) _oreTarget = null;
+                    Console.WriteLine($"[{_name}] 🔒 锁定矿物：{(_mineLockOre ? "开" : "关")}");
+                    break;
+                case "chop":
+                    lock (_stateLock) { _mode = "chop"; _targetText = ""; }
+                    Console.WriteLine($"[{_name}] 🪓 砍树");
+                    break;
                 case "home":
                     TeleportTo(_spawnPX, _spawnPY);
                     Console.WriteLine($"[{_name}] 🏠 传送回出生点");
@@ -279,6 +330,82 @@ namespace TerrariaBot
                     Console.WriteLine($"[{_name}] ❓ 未知命令: {cmd}");
                     break;
             }
+        }
+
+        /// <summary>
+        /// 挖矿一帧：方向取蛇形/手动方向，锁矿时由 ScanOre + GuideToOre 决定；身体朝该方向要经过的
+        /// 可挖格子加入爆破队列。返回水平输入，向下的方向按住下键。
+        /// </summary>
+        float MineTick(float x, float y, out bool down)
+        {
+            _mineTick++;
+            int dir = _mineSnake ? _mineDir : _manualMineDir;
+            if (_mineLockOre) { ScanOre(x, y); dir = GuideToOre(x, y, dir); }
+            int side = dir is 1 or 3 ? -1 : dir is 2 or 4 ? 1 : 0;
+            down = dir is 0 or 3 or 4;
+            int left = (int)(x / 16), right = (int)((x + 19) / 16), top = (int)(y / 16), bottom = (int)((y + 41) / 16);
+            int front = side < 0 ? left - 1 : right + 1;
+            if (_mineSnake && side != 0)
+            {
+                // 蛇形：这一侧走不动了（地图边缘，或没有可挖的却推不动）就下挖一个身位并掉头
+                _snakeStuck = _blastQueue.IsEmpty && Math.Abs(_vx) < 0.01f ? _snakeStuck + 1 : 0;
+                if (front < 0 || front >= _map.Width || _snakeStuck > 10)
+                {
+                    for (int ty = bottom + 1; ty <= bottom + 3; ty++)
+                        for (int tx = left; tx <= right; tx++)
+                            if (IsMineable(tx, ty)) AddBlast(tx, ty, false);
+                    _mineDir = _mineDir == 1 ? 2 : 1;
+                    _snakeStuck = 0;
+                    Console.WriteLine($"[{_name}] 🐍 到头了，下挖一个身位后掉头 → {MineDirName(_mineDir)}");
+                    return 0;
+                }
+            }
+            if (side != 0)
+                for (int ty = top; ty <= bottom + (down ? 1 : 0); ty++)
+                    if (IsMineable(front, ty)) AddBlast(front, ty, false);
+            if (down)
+                for (int tx = left; tx <= right; tx++)
+                    if (IsMineable(tx, bottom + 1)) AddBlast(tx, bottom + 1, false);
+            return side;
+        }
+
+        /// <summary>
+        /// 爆破队列里第一个仍有方块的格子：先切到对应工具（本帧的 13 号包上报），下一次再发 17 号包破坏，
+        /// 本地地图随即置空。
+        /// </summary>
+        void BlastOne()
+        {
+            while (_blastQueue.TryPeek(out var b))
+            {
+                if (b.x < 0 || b.y < 0 || b.x >= _map.Width || b.y >= _map.Height || _map.Map[b.x, b.y] == 0 || _map.TypeMap[b.x, b.y] < 0)
+                {
+                    _blastQueue.TryDequeue(out _);
+                    continue;
+                }
+                int slot = FindToolSlot(b.axe);
+                if (slot != _handSlot) { _handSlot = slot; return; }
+                _blastQueue.TryDequeue(out _);
+                Send(17, w => { w.Write((byte)0); w.Write((short)b.x); w.Write((short)b.y); w.Write((short)0); w.Write((byte)0); });
+                _map.Map[b.x, b.y] = 1;
+                _map.TypeMap[b.x, b.y] = -1;
+                return;
+            }
+        }
+
+        /// <summary>用武器（0 号槽）打射程内最近的敌对 NPC（28 号包）；城镇 NPC 与小动物不打。</summary>
+        void StrikeNearest(float x, float y)
+        {
+            int best = -1;
+            float bestD = StrikeReach * StrikeReach, bestDx = 0;
+            foreach (var (id, n) in _npcs)
+            {
+                if (!IsHostileNpc(n.type)) continue;
+                float dx = n.x - x, dy = n.y - y, d = dx * dx + dy * dy;
+                if (d <= bestD) { best = id; bestD = d; bestDx = dx; }
+            }
+            if (best < 0) return;
+            _handSlot = 0;
+            Send(28, w => { w.Write((short)best); w.Write(StrikeDamage); w.Write(4f); w.Write((byte)(bestDx >= 0 ? 1 : 0)); w.Write((byte)0); });
         }
 
         void TeleportTo(float tx, float ty)

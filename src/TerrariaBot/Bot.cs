@@ -897,11 +897,12 @@ namespace TerrariaBot
                 bool near = Math.Abs(dirToTree) <= 2 && Math.Abs(bestY - pcy) <= 3;
                 if (near)
                 {
-                    // The queue is cleared and refilled with rows bestY to bestY+4 of that column,
-                    // clipped at the map height, so only this tree is queued.
+                    // The queue is cleared and refilled with rows bestY up to bestY-4 of that
+                    // column (row indexes grow downward, so bestY is the trunk's base), clipped at
+                    // row 0, so only this tree is queued.
                     _blastQueue.Clear();
-                    for (int i = 0; i < 5 && bestY + i < _map.Height; i++)
-                        AddBlast(bestX, bestY + i, true);
+                    for (int i = 0; i < 5 && bestY - i >= 0; i++)
+                        AddBlast(bestX, bestY - i, true);
                     // The log line appears only on every 25th mine tick to limit output.
                     if (_mineTick % 25 == 0)
                         Console.WriteLine($"[{_name}] 🪓 砍树 @({bestX},{bestY}) 槽{_handSlot}");

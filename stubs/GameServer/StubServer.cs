@@ -3,7 +3,8 @@
  * expects, holds a small generated world, answers section requests with type-10 sections in the
  * format of shared/PROTOCOL.md, streams a few NPCs and logs what the bot sends, one line each.
  * Say and Move play other players (made known next to the spawn), which the bot can follow and
- * take chat commands from; the bot's positions and teleports are recorded for the tests.
+ * take chat commands from; the bot's positions and teleports are recorded for the tests. Tile
+ * kills (type 17) are applied to the world; kills and NPC strikes (type 28) are logged and recorded.
  */
 using System.Collections.Concurrent;
 using System.IO.Compression;
@@ -30,6 +31,9 @@ public sealed class StubServer : IDisposable
     // 机器人上报的最新位置（按名字）与传送记录
     public readonly ConcurrentDictionary<string, (float x, float y)> Positions = new();
     public readonly ConcurrentQueue<(string name, float x, float y)> Teleports = new();
+    // 破坏的格子（原方块类型、破坏时机器人选中的槽位）与被攻击的 NPC
+    public readonly ConcurrentQueue<(int x, int y, int type, int slot)> Kills = new();
+    public readonly ConcurrentQueue<(int id, int type)> Strikes = new();
     /// <summary>设置后，握手时以此理由踢出客户端（type 2）。</summary>
     public string? KickReason { get; set; }
 
@@ -48,6 +52,7 @@ public sealed class StubServer : IDisposable
         public readonly int Id = id;
         public string Name = "?";
         public bool Spawned;
+        public int Slot;
         public Timer? NpcTimer;
     }
 
@@ -159,8 +164,21 @@ public sealed class StubServer : IDisposable
                 foreach (var (name, o) in _others) { SendPlayerInfo(c, o.id, name); SendPlayerMove(c, o.id, o.x, o.y); }
                 break;
             case 13:
-                r.ReadBytes(6);
+                r.ReadBytes(5);
+                c.Slot = r.ReadByte();
                 Positions[c.Name] = (r.ReadSingle(), r.ReadSingle());
+                break;
+            case 17:
+                r.ReadByte();
+                int kx = r.ReadInt16(), ky = r.ReadInt16(), killed;
+                lock (Tiles) { killed = Tiles[kx, ky]; Tiles[kx, ky] = -1; Slopes[kx, ky] = 0; }
+                Kills.Enqueue((kx, ky, killed, c.Slot));
+                Log($"{c.Name} 破坏 ({kx},{ky}) 类型={killed} 槽={c.Slot}");
+                break;
+            case 28:
+                int npc = r.ReadInt16();
+                Strikes.Enqueue((npc, Npcs[npc].type));
+                Log($"{c.Name} 攻击 NPC#{npc} 类型={Npcs[npc].type}");
                 break;
             case 65:
                 r.ReadBytes(3);
