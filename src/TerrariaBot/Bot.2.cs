@@ -52,7 +52,7 @@ namespace TerrariaBot
         int _mineDir, _manualMineDir, _mineTick, _handSlot;
         readonly ConcurrentQueue<(int x, int y, bool axe)> _blastQueue = new();
         (float, float)? _pendingTp;
-        int _snakeStuck;
+        int _snakeStuck, _snakeDropTo;
         // 附近 NPC：id → (类型, 像素坐标)
         readonly Dictionary<int, (int type, float x, float y)> _npcs = new();
         const float StrikeReach = 80f;
@@ -341,21 +341,23 @@ namespace TerrariaBot
             _mineTick++;
             int dir = _mineSnake ? _mineDir : _manualMineDir;
             if (_mineLockOre) { ScanOre(x, y); dir = GuideToOre(x, y, dir); }
+            int left = (int)(x / 16), right = (int)((x + 19) / 16), top = (int)(y / 16), bottom = (int)((y + 41) / 16);
+            // 蛇形掉头后先下挖一个身位，挖不动且已着地才继续横挖
+            down = true;
+            if (_mineSnake && bottom < _snakeDropTo && (DigRow(left, right, bottom + 1) || !_grounded)) return 0;
             int side = dir is 1 or 3 ? -1 : dir is 2 or 4 ? 1 : 0;
             down = dir is 0 or 3 or 4;
-            int left = (int)(x / 16), right = (int)((x + 19) / 16), top = (int)(y / 16), bottom = (int)((y + 41) / 16);
             int front = side < 0 ? left - 1 : right + 1;
             if (_mineSnake && side != 0)
             {
-                // 蛇形：这一侧走不动了（地图边缘，或没有可挖的却推不动）就下挖一个身位并掉头
+                // 蛇形：这一侧走不动了（地图边缘，或没有可挖的却推不动）就掉头
                 _snakeStuck = _blastQueue.IsEmpty && Math.Abs(_vx) < 0.01f ? _snakeStuck + 1 : 0;
                 if (front < 0 || front >= _map.Width || _snakeStuck > 10)
                 {
-                    for (int ty = bottom + 1; ty <= bottom + 3; ty++)
-                        for (int tx = left; tx <= right; tx++)
-                            if (IsMineable(tx, ty)) AddBlast(tx, ty, false);
+                    _snakeDropTo = bottom + 3;
                     _mineDir = _mineDir == 1 ? 2 : 1;
                     _snakeStuck = 0;
+                    _vx = 0;
                     Console.WriteLine($"[{_name}] 🐍 到头了，下挖一个身位后掉头 → {MineDirName(_mineDir)}");
                     return 0;
                 }
@@ -363,10 +365,16 @@ namespace TerrariaBot
             if (side != 0)
                 for (int ty = top; ty <= bottom + (down ? 1 : 0); ty++)
                     if (IsMineable(front, ty)) AddBlast(front, ty, false);
-            if (down)
-                for (int tx = left; tx <= right; tx++)
-                    if (IsMineable(tx, bottom + 1)) AddBlast(tx, bottom + 1, false);
+            if (down) DigRow(left, right, bottom + 1);
             return side;
+        }
+
+        bool DigRow(int left, int right, int ty)
+        {
+            bool any = false;
+            for (int tx = left; tx <= right; tx++)
+                if (IsMineable(tx, ty)) { AddBlast(tx, ty, false); any = true; }
+            return any;
         }
 
         /// <summary>

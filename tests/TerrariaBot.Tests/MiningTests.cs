@@ -31,6 +31,21 @@ public class MiningTests
     }
 
     [Fact]
+    public void MineSnakeTurnsAtTheMapEdgeOneBodyLower()
+    {
+        using var s = new Session();
+        s.Server.Move("Owner", 590, StubServer.SpawnY);
+        s.Server.Say("Owner", "Bot1 tp");
+        Session.WaitUntil(() => s.Position.x > 589 * 16);
+        s.Server.Say("Owner", "Bot1 mine snake");
+        // 走到右边缘，下挖一个身位（100-102 行），再往左横挖同样三行
+        Session.WaitUntil(() => s.Server.Kills.Any(k => k.x < 595), 30);
+        Assert.Equal([(598, 100), (599, 100), (598, 101), (599, 101), (598, 102), (599, 102)], s.Server.Kills.Take(6).Select(k => (k.x, k.y)));
+        Assert.All(s.Server.Kills, k => Assert.True(k.y is >= 100 and <= 102, k.ToString()));
+        Assert.Equal(StubServer.SpawnY * 16 + 48 - 42, s.Position.y);
+    }
+
+    [Fact]
     public void ChopKillsOnlyTreeTilesWithTheAxe()
     {
         using var s = new Session();
