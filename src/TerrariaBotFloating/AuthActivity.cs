@@ -23,6 +23,7 @@ using Android.Util;
 using Android.Views;
 using Android.Views.InputMethods;
 using Android.Widget;
+using TerrariaBotAuth;
 
 namespace TerrariaBotFloating
 {

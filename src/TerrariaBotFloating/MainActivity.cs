@@ -42,6 +42,8 @@ namespace TerrariaBotFloating
             CrashLog.Install(this);
             // 启动本地后端（机器人 + Web 面板）—— 核心功能，与悬浮窗权限无关
             LocalBackend.Start();
+            // 拉取最新面板（热更新，失败静默）
+            PanelUpdater.Check();
 
             // 提前请求通知权限（Android 13+）
             if ((int)Build.VERSION.SdkInt >= 33 && CheckSelfPermission(Android.Manifest.Permission.PostNotifications) != Android.Content.PM.Permission.Granted)
