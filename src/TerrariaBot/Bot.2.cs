@@ -9,7 +9,6 @@ using System;
 using System.Net.Http;
 using System.Net.Sockets;
 using System.Collections.Concurrent;
-using System.Text;
 
 namespace TerrariaBot
 {
@@ -68,12 +67,7 @@ namespace TerrariaBot
             _inventory[0] = _weaponId; _inventory[1] = 1; _inventory[2] = 10;
         }
 
-        void Send(byte type, Action<BinaryWriter> write)
-        {
-            using var ms = new MemoryStream();
-            using (var w = new BinaryWriter(ms, Encoding.UTF8, true)) write(w);
-            Proto.SendPacket(_bw, type, ms.ToArray());
-        }
+        void Send(byte type, Action<BinaryWriter> write) => Proto.SendPacket(_bw, type, write);
 
         // 5 号包：玩家槽位 (slot, 数量, 前缀, 物品 id)
         void SendSlot(byte pid, int slot, int itemId) => Send(5, w =>
@@ -343,8 +337,7 @@ namespace TerrariaBot
             if (_mineLockOre) { ScanOre(x, y); dir = GuideToOre(x, y, dir); }
             int left = (int)(x / 16), right = (int)((x + 19) / 16), top = (int)(y / 16), bottom = (int)((y + 41) / 16);
             // 蛇形掉头后先下挖一个身位，挖不动且已着地才继续横挖
-            down = true;
-            if (_mineSnake && bottom < _snakeDropTo && (DigRow(left, right, bottom + 1) || !_grounded)) return 0;
+            if (_mineSnake && bottom < _snakeDropTo && (DigRow(left, right, bottom + 1) || !_grounded)) { down = true; return 0; }
             int side = dir is 1 or 3 ? -1 : dir is 2 or 4 ? 1 : 0;
             down = dir is 0 or 3 or 4;
             int front = side < 0 ? left - 1 : right + 1;

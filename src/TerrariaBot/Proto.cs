@@ -63,6 +63,14 @@ internal static class Proto
         }
     }
 
+    // Sends a packet whose payload is written by the callback.
+    public static void SendPacket(BinaryWriter bw, byte type, Action<BinaryWriter> write)
+    {
+        using var ms = new MemoryStream();
+        using (var w = new BinaryWriter(ms, System.Text.Encoding.UTF8, true)) write(w);
+        SendPacket(bw, type, ms.ToArray());
+    }
+
     // Header-only packet (no payload)
     public static void SendRaw(BinaryWriter bw, byte type)
     {

@@ -10,7 +10,6 @@ using System.Collections.Concurrent;
 using System.IO.Compression;
 using System.Net;
 using System.Net.Sockets;
-using System.Text;
 using TerrariaBot;
 
 namespace StubGameServer;
@@ -120,12 +119,7 @@ public sealed class StubServer : IDisposable
         Log($"{c.Name} 断开");
     }
 
-    static void Send(Client c, byte type, Action<BinaryWriter> write)
-    {
-        using var ms = new MemoryStream();
-        using (var w = new BinaryWriter(ms, Encoding.UTF8, true)) write(w);
-        Proto.SendPacket(c.Writer, type, ms.ToArray());
-    }
+    static void Send(Client c, byte type, Action<BinaryWriter> write) => Proto.SendPacket(c.Writer, type, write);
 
     static void SendText(Client c, byte type, string text) => Send(c, type, w => { w.Write((byte)0); Proto.WriteString(w, text); });
 
