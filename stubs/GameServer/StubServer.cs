@@ -130,12 +130,12 @@ public sealed class StubServer : IDisposable
             case 1:
                 if (KickReason != null) { SendText(c, 2, KickReason); Log($"踢出: {KickReason}"); }
                 else if (_password != null) Send(c, 37, _ => { });
-                else Send(c, 3, w => { w.Write((byte)c.Id); w.Write((byte)0); });
+                else AssignSlot(c);
                 break;
             case 38:
                 bool ok = Proto.ReadString(r) == _password;
                 Log(ok ? "密码正确" : "密码错误");
-                if (ok) Send(c, 3, w => { w.Write((byte)c.Id); w.Write((byte)0); });
+                if (ok) AssignSlot(c);
                 else SendText(c, 2, "密码错误");
                 break;
             case 4:
@@ -155,7 +155,7 @@ public sealed class StubServer : IDisposable
                 r.ReadByte();
                 Log($"{c.Name} 出生 @({r.ReadInt16()},{r.ReadInt16()})");
                 c.Spawned = true;
-                foreach (var (name, o) in _others) { SendPlayerInfo(c, o.id, name); SendPlayerMove(c, o.id, o.x, o.y); }
+                foreach (var (name, o) in _others) Introduce(c, name, o);
                 break;
             case 13:
                 r.ReadBytes(5);
@@ -187,6 +187,15 @@ public sealed class StubServer : IDisposable
         }
     }
 
+    static void AssignSlot(Client c) => Send(c, 3, w => { w.Write((byte)c.Id); w.Write((byte)0); });
+
+    // 告知一个其他玩家：名字（4 号包）和位置（13 号包）
+    static void Introduce(Client c, string name, (int id, float x, float y) o)
+    {
+        SendPlayerInfo(c, o.id, name);
+        SendPlayerMove(c, o.id, o.x, o.y);
+    }
+
     static void SendPlayerInfo(Client c, int id, string name) => Send(c, 4, w =>
     {
         w.Write((byte)id); w.Write((byte)0); w.Write((byte)0); w.Write(0f); w.Write((byte)0); Proto.WriteString(w, name);
@@ -207,7 +216,7 @@ public sealed class StubServer : IDisposable
     (int id, float x, float y) Other(string player) => _others.GetOrAdd(player, name =>
     {
         var o = (200 + _others.Count, (SpawnX - 3) * 16f, SpawnY * 16f - 42f);
-        Broadcast(c => { SendPlayerInfo(c, o.Item1, name); SendPlayerMove(c, o.Item1, o.Item2, o.Item3); });
+        Broadcast(c => Introduce(c, name, o));
         return o;
     });
 
