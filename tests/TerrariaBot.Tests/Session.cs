@@ -7,17 +7,15 @@ sealed class Session : IDisposable
 {
     public readonly StubServer Server = new(0);
     public readonly Bot Bot;
-    public readonly string Name;
 
-    public Session(string name = "Bot1", string? owner = "Owner")
+    public Session()
     {
-        Name = name;
-        Bot = new Bot("127.0.0.1", Server.Port, name, "") { Owner = owner };
+        Bot = new Bot("127.0.0.1", Server.Port, "Bot1", "") { Owner = "Owner" };
         Task.Run(() => Bot.Join(120));
-        WaitUntil(() => Server.Positions.ContainsKey(name));
+        WaitUntil(() => Server.Positions.ContainsKey("Bot1"));
     }
 
-    public (float x, float y) Position => Server.Positions[Name];
+    public (float x, float y) Position => Server.Positions["Bot1"];
 
     public static void WaitUntil(Func<bool> condition, int seconds = 20)
     {
