@@ -17,12 +17,12 @@ public class LocalBackendTests
     JsonNode? Bot(string name) => State().FirstOrDefault(b => (string?)b!["name"] == name);
 
     [Fact]
-    public void PanelStartsCommandsAndStopsBots()
+    public async Task PanelStartsCommandsAndStopsBots()
     {
         using var server = new StubServer(0);
         LocalBackend.Start();
         LocalBackend.Start();
-        Assert.Contains("class=\"dragbar\"", _http.GetStringAsync("/").Result);
+        Assert.Contains("class=\"dragbar\"", await _http.GetStringAsync("/"));
 
         Assert.Equal(HttpStatusCode.BadRequest, Post("/api/start", new { host = "127.0.0.1", port = server.Port, name = "" }));
         Assert.Empty(State());
