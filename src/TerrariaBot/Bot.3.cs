@@ -230,7 +230,7 @@ partial class Bot
                     }
                     Console.WriteLine("[Bot] 已发送 RequestEssentialTiles");
 
-                    _tcp.ReceiveTimeout = 30000;
+                    _tcp.ReceiveTimeout = 3000;
                     int drained = 0;
                     var drainStart = DateTime.UtcNow;
                     while ((DateTime.UtcNow - drainStart).TotalSeconds < 3d && drained < 40)

@@ -697,7 +697,7 @@ namespace TerrariaBot
             grounded = false;
             const float maxVelY = 16f;
             float distSq = (float)Math.Sqrt(vx * vx + vy * vy);
-            if (distSq > maxVelY)
+            if (distSq > 0f)
             {
                 float velDirX = vx / distSq;
                 float velDirY = vy;

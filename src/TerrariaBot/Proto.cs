@@ -30,9 +30,10 @@ internal static class Proto
     public static string ReadString(BinaryReader br)
     {
         int len = Read7Bit(br);
-        if (len < 0 || len > 4096) return "";
+        if (len < 0) return "";
         byte[] b = br.ReadBytes(len);
-        return System.Text.Encoding.UTF8.GetString(b);
+        // A string longer than 4096 bytes is read past and returned empty.
+        return len > 4096 ? "" : System.Text.Encoding.UTF8.GetString(b);
     }
 
     public static int Read7Bit(BinaryReader br)
@@ -85,7 +86,7 @@ internal static class Proto
     // Reads one packet: returns (type, payloadBytes)
     public static (byte type, byte[] payload) ReadPacket(BinaryReader br)
     {
-        short length = br.ReadInt16();
+        int length = br.ReadUInt16();
         // A length below 3 cannot hold the header, so this returns type 0 with a null payload.
         if (length < 3) return (0, null);
         byte type = br.ReadByte();

@@ -26,6 +26,10 @@ public class CommandTests
         Assert.Equal("Owner", (string?)state["target"]);
         var owner = Assert.Single(state["players"]!.AsArray(), p => (string?)p!["name"] == "Owner")!;
         Assert.Equal(280 * 16, (int)owner["x"]!);
+
+        // 230-232 列只高一格的斜坡土包：不跳，迈上去走过
+        s.Server.Move("Owner", 215, StubServer.SpawnY);
+        Session.WaitUntil(() => Math.Abs(s.Position.x - 215 * 16) <= 48);
     }
 
     [Fact]

@@ -32,6 +32,19 @@ public class JoinTests
     }
 
     [Fact]
+    public void APacketOver32767BytesIsReadWholeAndTheNextOneAfterIt()
+    {
+        var ms = new MemoryStream();
+        var bw = new BinaryWriter(ms);
+        Proto.SendPacket(bw, 10, new byte[40000]);
+        Proto.SendRaw(bw, 49);
+        ms.Position = 0;
+        var br = new BinaryReader(ms);
+        Assert.Equal((byte)10, Proto.ReadPacket(br).type);
+        Assert.Equal((byte)49, Proto.ReadPacket(br).type);
+    }
+
+    [Fact]
     public void PasswordIsAnsweredAndUsedForRegisterAndLogin()
     {
         using var server = new StubServer(0, password: "pw1");
