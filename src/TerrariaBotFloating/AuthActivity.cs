@@ -402,7 +402,8 @@ namespace TerrariaBotFloating
                     }
                 }
                 catch { }
-                finally { Flush(sb); lock (_wlock) _writerRunning = false; }
+                // A line queued after the last dequeue but before the flag clears starts the next writer.
+                finally { Flush(sb); lock (_wlock) _writerRunning = false; if (!_queue.IsEmpty) EnsureWriter(); }
             });
         }
 

@@ -55,8 +55,8 @@ public class OverlayService : Service
     private View? _grip;       // ⤡ 缩放手柄
     private View? _dragHandle;  // ★ 原生容器层拖拽感应区（RawX/RawY 屏幕绝对坐标）
     /// <summary>
-    /// 0 means no full size has been recorded yet. SetMini fills it on first collapse and
-    /// ClampToScreenIfOut lowers it, and SetFull restores it.
+    /// 0 means no full size has been recorded yet. SetMini fills it on first collapse,
+    /// ResizeWindow and ClampToScreenIfOut update it, and SetFull restores it.
     /// </summary>
     private int _fullW,_fullH; // 最大化尺寸（恢复大小时用）
     private int _baseW,_baseH;   // ★ 初始尺寸
@@ -76,6 +76,11 @@ public class OverlayService : Service
     /// Same role as the drag flag, for the resize commit.
     /// </summary>
     private bool _resizeTickScheduled = false;
+    /// <summary>
+    /// True while a heartbeat tick is queued, so ShowOverlay after a hide doesn't start a second
+    /// chain.
+    /// </summary>
+    private bool _beatScheduled = false;
 
     /// <summary>
     /// The backend is started before any window loads the page. The channel must exist before the
@@ -148,6 +153,7 @@ public class OverlayService : Service
         int H = Math.Max(160, (int)(screenH * (landscape ? 0.85f : 0.80f) * 0.7f));
         _baseW = W; _baseH = H;
 
+        try { _web?.Destroy(); } catch { }   // 上次隐藏时移除的 WebView
         _web = new WebView(this);
         var ws = _web.Settings;
         ws.JavaScriptEnabled = true;
@@ -227,8 +233,11 @@ public class OverlayService : Service
     // ★ 心跳：4s 一次 Diag 遥测 + 越界自钳
     private void StartBeat()
     {
+        if (_beatScheduled) return;   // 已有心跳在排队（隐藏后再显示）→ 不叠第二条
+        _beatScheduled = true;
         (_ui ?? (_ui = new Handler(Looper.MainLooper))).PostDelayed(() =>
         {
+            _beatScheduled = false;
             // Each tick re-posts itself at the end, and this early return is what ends the chain.
             if (_lp == null) return;
             Diag($"心跳 lp=({_lp.X},{_lp.Y}) {_lp.Width}x{_lp.Height}");
@@ -264,8 +273,9 @@ public class OverlayService : Service
             {
                 _prevClampW = _lp.Width; _prevClampH = _lp.Height;
                 _lp.X = x; _lp.Y = y; _fx = x; _fy = y;
-                if (_grip != null) _grip.Visibility = ViewStates.Visible; // 兜底恢复 ⤡ 手柄可见
-                if (_dragHandle != null) { var ldh=this.Resources!.DisplayMetrics!.Density; _dragHandle.LayoutParameters=new FrameLayout.LayoutParams(Math.Max(40,_lp.Width-(int)(110f*ldh)),(int)(22f*ldh),GravityFlags.Start|GravityFlags.Top); } // 含 Grip 避让
+                bool mini = _lp.Width == (int)(220f * dm.Density) && _lp.Height == (int)(36f * dm.Density);   // SetMini 的迷你条不动
+                if (_grip != null && !mini) _grip.Visibility = ViewStates.Visible; // 兜底恢复 ⤡ 手柄可见
+                if (_dragHandle != null && !mini) { var ldh=this.Resources!.DisplayMetrics!.Density; _dragHandle.LayoutParameters=new FrameLayout.LayoutParams(Math.Max(40,_lp.Width-(int)(110f*ldh)),(int)(22f*ldh),GravityFlags.Start|GravityFlags.Top); } // 含 Grip 避让
                 try { _wm.UpdateViewLayout(_container, _lp); } catch { }
                 Diag($"越界自钳 → @({_lp.X},{_lp.Y}) {_lp.Width}x{_lp.Height}");
             }
@@ -303,7 +313,7 @@ public class OverlayService : Service
         Android.App.Application.SynchronizationContext.Post(_ => {
             if (_lp == null || _wm == null || _container == null) return;
             // The full size is recorded only on the first collapse; later changes to it come from
-            // ClampToScreenIfOut.
+            // ResizeWindow and ClampToScreenIfOut.
             if (_fullW <= 0) { _fullW = _lp.Width; _fullH = _lp.Height; }
             float d = this.Resources!.DisplayMetrics!.Density;
             // The bar is 220x36 dp, for example 605x99 px at density 2.75.
@@ -363,7 +373,7 @@ public class OverlayService : Service
             int w = Math.Clamp((int)Math.Round(_resizePendingW), minW, maxW);
             int h = Math.Clamp((int)Math.Round(_resizePendingH), minH, maxH);
             if (w == _lp.Width && h == _lp.Height) return;
-            _lp.Width = w; _lp.Height = h;
+            _lp.Width = w; _lp.Height = h; _fullW = w; _fullH = h;   // 展开时恢复到拉伸后的尺寸
             try { _wm.UpdateViewLayout(_container, _lp); } catch { }
         }, 33);
     }
@@ -413,7 +423,7 @@ public class OverlayService : Service
         // cannot skip StopAllBots or base.OnDestroy.
         try { if (_visible && _wm != null) _wm.RemoveView(_container); } catch { }
         try { _web?.Destroy(); } catch { }
-        _visible = false;
+        _visible = false; _lp = null;   // 心跳见 _lp 为空即停
         LocalBackend.StopAllBots();
         base.OnDestroy();
     }

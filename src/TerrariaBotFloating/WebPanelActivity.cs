@@ -77,15 +77,20 @@ namespace TerrariaBotFloating
             [Export("showInput")]
             public void ShowInput()
             {
-                try
+                // Bridge calls arrive on a background thread, and the WebView only takes focus on
+                // the UI thread.
+                _act.RunOnUiThread(() =>
                 {
-                    // Focus moves to the WebView first so the keyboard has a view to attach its
-                    // input to.
-                    _act._web?.RequestFocus();
-                    var imm = (InputMethodManager)_act.GetSystemService(InputMethodService)!;
-                    imm?.ShowSoftInput(_act._web!, ShowFlags.Forced);
-                }
-                catch { }
+                    try
+                    {
+                        // Focus moves to the WebView first so the keyboard has a view to attach its
+                        // input to.
+                        _act._web?.RequestFocus();
+                        var imm = (InputMethodManager)_act.GetSystemService(InputMethodService)!;
+                        imm?.ShowSoftInput(_act._web!, ShowFlags.Forced);
+                    }
+                    catch { }
+                });
             }
 
             [Android.Webkit.JavascriptInterface]
