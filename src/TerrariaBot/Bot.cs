@@ -154,7 +154,7 @@ namespace TerrariaBot
 
         /// <summary>
         /// Resolves the slot to use in priority order. First it takes a slot whose server-reported
-        /// item is exactly 10 (axe) or 1 (hammer). Next it takes any item in the matching list,
+        /// item is exactly 10 (axe) or 1 (pickaxe). Next it takes any item in the matching list,
         /// then looks in the local _inventory estimate, and finally falls back to a fixed slot.
         /// Only slots 0 to 9 holding positive ids count, and within a pass the first match in
         /// _serverSlots enumeration order wins. _serverSlots must be non-null and _inventory must
@@ -163,7 +163,7 @@ namespace TerrariaBot
         private int FindToolSlot(bool wantAxe)
         {
             int[] AXES = { 10, 3506, -16 };
-            int[] HAMMERS = { 1, 3509, -13 };
+            int[] PICKAXES = { 1, 3509, -13 };
 
             foreach (var kv in _serverSlots!)
             {
@@ -176,7 +176,7 @@ namespace TerrariaBot
             {
                 if (kv.Key < 0 || kv.Key > 9 || kv.Value <= 0) continue;
                 if (wantAxe && AXES.Contains(kv.Value)) return kv.Key;
-                if (!wantAxe && HAMMERS.Contains(kv.Value)) return kv.Key;
+                if (!wantAxe && PICKAXES.Contains(kv.Value)) return kv.Key;
             }
 
             for (int i = 0; i < 10; i++)
@@ -184,7 +184,7 @@ namespace TerrariaBot
                 int est = _inventory[i];
                 if (est <= 0) continue;
                 if (wantAxe && AXES.Contains(est)) return i;
-                if (!wantAxe && HAMMERS.Contains(est)) return i;
+                if (!wantAxe && PICKAXES.Contains(est)) return i;
             }
             // Reached only when no pass matched, so the returned slot may not actually hold the
             // tool.
@@ -320,17 +320,16 @@ namespace TerrariaBot
             collUp = false; collDown = false;
             float ovX = vx, ovY = vy; float resVX = vx, resVY = vy;
             float tileTargetX = x + vx, tileTargetY = y + vy;
-            float obsolX = x, obsolY = y;
+            float oldX = x, oldY = y;
             int tileMinX = (int)(x / 16f) - 1, tileMaxX = (int)((x + width) / 16f) + 2;
             int tileMinY = (int)(y / 16f) - 1, tileMaxY = (int)((y + height) / 16f) + 2;
             if (tileMinX < 0) tileMinX = 0; if (tileMaxX > _map.Width - 1) tileMaxX = _map.Width - 1;
             if (tileMinY < 0) tileMinY = 0; if (tileMaxY > _map.Height - 1) tileMaxY = _map.Height - 1;
             // tileFloorY starts below the scanned area so the first landing tile always qualifies.
-            // After that, only a higher tile top replaces it, which keeps the nearest floor. The
-            // *Slope variables record coordinates: bottomSlope and topSlope hold the column and
-            // row of the last vertical hit, and leftSlope and rightSlope those of the last wall
-            // hit.
-            float tileFloorY = (tileMaxY + 3) * 16; int leftSlope = -1, rightSlope = -1, bottomSlope = -1, topSlope = -1;
+            // After that, only a higher tile top replaces it, which keeps the nearest floor.
+            // vertHitX and vertHitY hold the column and row of the last vertical hit, and wallHitX
+            // and wallHitY those of the last wall hit.
+            float tileFloorY = (tileMaxY + 3) * 16; int wallHitX = -1, wallHitY = -1, vertHitX = -1, vertHitY = -1;
             for (int tx = tileMinX; tx < tileMaxX; tx++)
                 for (int ty = tileMinY; ty < tileMaxY; ty++)
                 {
@@ -345,8 +344,8 @@ namespace TerrariaBot
                     // A tile whose slope the body already stands within is skipped entirely and
                     // left to SlopeCollision. For slopes 1 and 2 the tile is also marked sloped,
                     // so a landing on it records the hit without clipping vy.
-                    if (shape.slope > 2) { if (shape.slope == 3 && obsolY + Math.Abs(vx) >= tileY && obsolX >= tileX) currentSloped = true; if (shape.slope == 4 && obsolY + Math.Abs(vx) >= tileY && obsolX + width <= tileX + 16) currentSloped = true; }
-                    else if (shape.slope > 0) { sloped = true; if (shape.slope == 1 && obsolY + height - Math.Abs(vx) <= tileY + tileHeight && obsolX >= tileX) currentSloped = true; if (shape.slope == 2 && obsolY + height - Math.Abs(vx) <= tileY + tileHeight && obsolX + width <= tileX + 16) currentSloped = true; }
+                    if (shape.slope > 2) { if (shape.slope == 3 && oldY + Math.Abs(vx) >= tileY && oldX >= tileX) currentSloped = true; if (shape.slope == 4 && oldY + Math.Abs(vx) >= tileY && oldX + width <= tileX + 16) currentSloped = true; }
+                    else if (shape.slope > 0) { sloped = true; if (shape.slope == 1 && oldY + height - Math.Abs(vx) <= tileY + tileHeight && oldX >= tileX) currentSloped = true; if (shape.slope == 2 && oldY + height - Math.Abs(vx) <= tileY + tileHeight && oldX + width <= tileX + 16) currentSloped = true; }
                     if (currentSloped) continue;
 
                     // The landing check records collDown even when the body then falls through a
@@ -354,16 +353,16 @@ namespace TerrariaBot
                     // vy ≤ 1 or fall2 is true. The branches that follow handle walls, which are
                     // ignored when the neighbouring tile slopes toward the body, and then
                     // ceilings.
-                    if (obsolY + height <= tileY)
+                    if (oldY + height <= tileY)
                     {
                         collDown = true;
                         // Example: feet at 150, a tile top at 160 and vy=14 clip resVY to 10, so
                         // the body lands exactly on the tile.
-                        if (!(shape.topSolid && fallThrough && (vy <= 1f || fall2)) && tileFloorY > tileY) { bottomSlope = tx; topSlope = ty; if (tileHeight < 16) topSlope++; if (bottomSlope != leftSlope && !sloped) { resVY = tileY - (obsolY + height); tileFloorY = tileY; } }
+                        if (!(shape.topSolid && fallThrough && (vy <= 1f || fall2)) && tileFloorY > tileY) { vertHitX = tx; vertHitY = ty; if (tileHeight < 16) vertHitY++; if (vertHitX != wallHitX && !sloped) { resVY = tileY - (oldY + height); tileFloorY = tileY; } }
                     }
-                    else if (obsolX + width <= tileX && !shape.topSolid) { if (tx < 1 || (SlopeAt(tx - 1, ty) != 2 && SlopeAt(tx - 1, ty) != 4)) { leftSlope = tx; rightSlope = ty; if (rightSlope != topSlope) resVX = tileX - (obsolX + width); if (bottomSlope == leftSlope) resVY = ovY; } }
-                    else if (obsolX >= tileX + 16 && !shape.topSolid) { if (SlopeAt(tx + 1, ty) != 1 && SlopeAt(tx + 1, ty) != 3) { leftSlope = tx; rightSlope = ty; if (rightSlope != topSlope) resVX = tileX + 16f - obsolX; if (bottomSlope == leftSlope) resVY = ovY; } }
-                    else if (obsolY >= tileY + tileHeight && !shape.topSolid) { collUp = true; bottomSlope = tx; topSlope = ty; resVY = tileY + tileHeight - obsolY + 0.01f; if (topSlope == rightSlope) resVX = ovX; }
+                    else if (oldX + width <= tileX && !shape.topSolid) { if (tx < 1 || (SlopeAt(tx - 1, ty) != 2 && SlopeAt(tx - 1, ty) != 4)) { wallHitX = tx; wallHitY = ty; if (wallHitY != vertHitY) resVX = tileX - (oldX + width); if (vertHitX == wallHitX) resVY = ovY; } }
+                    else if (oldX >= tileX + 16 && !shape.topSolid) { if (SlopeAt(tx + 1, ty) != 1 && SlopeAt(tx + 1, ty) != 3) { wallHitX = tx; wallHitY = ty; if (wallHitY != vertHitY) resVX = tileX + 16f - oldX; if (vertHitX == wallHitX) resVY = ovY; } }
+                    else if (oldY >= tileY + tileHeight && !shape.topSolid) { collUp = true; vertHitX = tx; vertHitY = ty; resVY = tileY + tileHeight - oldY + 0.01f; if (vertHitY == wallHitY) resVX = ovX; }
                 }
             // Only the velocities are written back. A wall hit on the same column as the landing
             // tile restores the original vy, and a ceiling hit on the same row as a wall restores
@@ -389,7 +388,7 @@ namespace TerrariaBot
             if (tileMinY < 0) tileMinY = 0; if (tileMinY > _map.Height - 3) tileMinY = _map.Height - 3;
 
             float tileFloorY = (tileMinY + 3) * 16f;
-            int sloped_tile_x = -1, sloped_tile_y = -1;
+            int floorTileX = -1, floorTileY = -1;
             // Moving left prefers slope 2 and moving right prefers slope 1 when several surfaces
             // sit at the same height.
             int wantSlope = vx < 0f ? 2 : 1;
@@ -414,21 +413,21 @@ namespace TerrariaBot
                             // A slope replaces an equally high candidate only if the existing
                             // candidate is flat, or if the new slope matches the walking
                             // direction.
-                            if (sloped_tile_x != -1 && sloped_tile_y != -1 && SlopeAt(sloped_tile_x, sloped_tile_y) != 0)
+                            if (floorTileX != -1 && floorTileY != -1 && SlopeAt(floorTileX, floorTileY) != 0)
                             {
-                                if (shape.slope == wantSlope) { tileFloorY = tileY; sloped_tile_x = tx; sloped_tile_y = ty; }
+                                if (shape.slope == wantSlope) { tileFloorY = tileY; floorTileX = tx; floorTileY = ty; }
                             }
-                            else { tileFloorY = tileY; sloped_tile_x = tx; sloped_tile_y = ty; }
+                            else { tileFloorY = tileY; floorTileX = tx; floorTileY = ty; }
                         }
                     }
-                    else { tileFloorY = tileY; sloped_tile_x = tx; sloped_tile_y = ty; }
+                    else { tileFloorY = tileY; floorTileX = tx; floorTileY = ty; }
                 }
 
-            if (sloped_tile_x == -1 || sloped_tile_y == -1) return;
-            int slp = SlopeAt(sloped_tile_x, sloped_tile_y);
+            if (floorTileX == -1 || floorTileY == -1) return;
+            int slp = SlopeAt(floorTileX, floorTileY);
             if (slp <= 0) return;
 
-            float stx = sloped_tile_x * 16f, sty = sloped_tile_y * 16f;
+            float stx = floorTileX * 16f, sty = floorTileY * 16f;
             if (slp == 2)
             {
                 // Example: a slope-1 tile at stx=160 with x=164 gives diff=4. If the feet are at
@@ -527,29 +526,25 @@ namespace TerrariaBot
             bool heightFree = true, solidAtHitbox = true, topSolidness = true;
             var sl1 = GetTileShape(tileCX, tileBottom - 1);
             var sl2 = GetTileShape(tileCX, tileBottom - (maxStep + 1));
-            if (heightFree)
-            {
-                // The cell directly above the foot must not be a full solid block. The exceptions
-                // are slopes whose low side the body center is on, and a half brick with no full
-                // block 4 cells above the foot.
-                if (sl1.exist && sl1.solid && !sl1.topSolid &&
-                    !(sl1.slope == 1 && x + 10f > tileCX * 16f) &&
-                    !(sl1.slope == 2 && x + 10f < tileCX * 16f + 16f))
-                    heightFree = sl1.halfBrick && !(sl2.exist && sl2.solid && !sl2.topSolid);
-            }
+            // The cell directly above the foot must not be a full solid block. The exceptions
+            // are slopes whose low side the body center is on, and a half brick with no full
+            // block 4 cells above the foot.
+            if (sl1.exist && sl1.solid && !sl1.topSolid &&
+                !(sl1.slope == 1 && x + 10f > tileCX * 16f) &&
+                !(sl1.slope == 2 && x + 10f < tileCX * 16f + 16f))
+                heightFree = sl1.halfBrick && !(sl2.exist && sl2.solid && !sl2.topSolid);
             var sl0 = GetTileShape(tileCX, tileBottom);
-            var sl1b = GetTileShape(tileCX, tileBottom - 1);
             bool isSlopedSlot = sl0.slope == 3 || sl0.slope == 4;
             // The foot cell itself must be a full solid block, or there must be a half brick just
             // above it. A sloped foot cell additionally needs the feet below its row top.
-            if (solidAtHitbox && !((sl0.exist &&
+            if (!((sl0.exist &&
                 (!isSlopedSlot || (sl0.slope == 1 && x + 10f < tileCX * 16f) || (sl0.slope == 2 && x + 10f > tileCX * 16f + 16f)) &&
                 (!isSlopedSlot || y + 42f > tileBottom * 16f) &&
                 sl0.solid && !sl0.topSolid) ||
-                (sl1b.halfBrick && sl1b.exist)))
+                (sl1.halfBrick && sl1.exist)))
                 solidAtHitbox = false;
             // The step is refused when both the foot cell and the cell above it are top-solid.
-            topSolidness &= !sl0.topSolid || !sl1b.topSolid;
+            topSolidness &= !sl0.topSolid || !sl1.topSolid;
 
             // The probed column must overlap the body's next horizontal span.
             if (!(tileCX * 16f < wantX + 20f && tileCX * 16f + 16f > wantX)) return;
@@ -657,25 +652,25 @@ namespace TerrariaBot
             // resX still equals x here, so the probe moves only vertically. It re-runs the
             // vertical correction from the original position through TileCollision to see whether
             // a wall or ceiling limits it.
-            float hitY = resY - ovY;
-            float hitX = ovX, hitY2 = ovY, obsolX = wantedVX, obsolY = hitY;
-            bool down2 = false, up2 = false;
-            TileCollision(ref hitX, ref hitY2, ref obsolX, ref obsolY, 20, 42, false, false, ref down2, ref up2);
+            float wantedVY = resY - ovY;
+            float probeX = ovX, probeY = ovY, probeVX = wantedVX, probeVY = wantedVY;
+            bool probeDown = false, probeUp = false;
+            TileCollision(ref probeX, ref probeY, ref probeVX, ref probeVY, 20, 42, false, false, ref probeDown, ref probeUp);
             // This case means the upward lift was cut short. The lost amount moves x along the
-            // slope instead. For example, hitY=-4 and obsolY=-1 give diff=-3, and slope 1 then
+            // slope instead. For example, wantedVY=-4 and probeVY=-1 give diff=-3, and slope 1 then
             // moves x by +3.
-            if (obsolY > hitY)
+            if (probeVY > wantedVY)
             {
-                float diff = hitY - obsolY;
-                resY = ovY + obsolY;
+                float diff = wantedVY - probeVY;
+                resY = ovY + probeVY;
                 if (sloped[1]) resX = ovX - diff;
                 if (sloped[2]) resX = ovX + diff;
                 resVX = 0f; resVY = 0f;
             }
-            else if (obsolY < hitY)
+            else if (probeVY < wantedVY)
             {
-                float diff = obsolY - hitY;
-                resY = ovY + obsolY;
+                float diff = probeVY - wantedVY;
+                resY = ovY + probeVY;
                 if (sloped[3]) resX = ovX - diff;
                 if (sloped[4]) resX = ovX + diff;
                 resVX = 0f; resVY = 0f;
@@ -696,15 +691,15 @@ namespace TerrariaBot
         {
             grounded = false;
             const float maxVelY = 16f;
-            float distSq = (float)Math.Sqrt(vx * vx + vy * vy);
-            if (distSq > 0f)
+            float dist = (float)Math.Sqrt(vx * vx + vy * vy);
+            if (dist > 0f)
             {
-                float velDirX = vx / distSq;
+                float velDirX = vx / dist;
                 float velDirY = vy;
                 // The division is skipped for zero vy, so a purely horizontal move keeps a zero
                 // vertical direction.
-                if (velDirY != 0f) velDirY /= distSq; else velDirY = 0f;
-                float distLeft = distSq;
+                if (velDirY != 0f) velDirY /= dist; else velDirY = 0f;
+                float distLeft = dist;
                 float collisionX = 0f;
                 float collisionY = 0f;
                 while (distLeft > 0f)
@@ -721,11 +716,11 @@ namespace TerrariaBot
                     // Holding down (fallThrough) disables step-up, so the body can drop through
                     // platforms instead of climbing.
                     if (vy >= 0.4f && !fallThrough) StepUp(ref x, ref y, ref vx, ref vy);
-                    bool ig1 = false, cu1 = false;
-                    TileCollision(ref x, ref y, ref vx, ref vy, 20, 42, fallThrough, false, ref ig1, ref cu1);
-                    if (ig1) grounded = true;
+                    bool hitFloor = false, hitCeiling = false;
+                    TileCollision(ref x, ref y, ref vx, ref vy, 20, 42, fallThrough, false, ref hitFloor, ref hitCeiling);
+                    if (hitFloor) grounded = true;
                     // Hitting a ceiling cancels the remaining jump-hold substeps.
-                    if (cu1) _jump = 0;
+                    if (hitCeiling) _jump = 0;
                     x += vx; y += vy;
                     SlopeCollision(ref x, ref y, ref vx, ref vy, fallThrough);
                     collisionX += vx;
@@ -738,10 +733,10 @@ namespace TerrariaBot
             }
             else
             {
-                bool ig2 = false, cu2 = false;
-                TileCollision(ref x, ref y, ref vx, ref vy, 20, 42, fallThrough, false, ref ig2, ref cu2);
-                if (ig2) grounded = true;
-                if (cu2) _jump = 0;
+                bool hitFloor = false, hitCeiling = false;
+                TileCollision(ref x, ref y, ref vx, ref vy, 20, 42, fallThrough, false, ref hitFloor, ref hitCeiling);
+                if (hitFloor) grounded = true;
+                if (hitCeiling) _jump = 0;
                 x += vx; y += vy;
             }
         }
@@ -757,27 +752,27 @@ namespace TerrariaBot
             float maxFall = 10f;
             float maxSpeed = 3f * speedScale;
             float accel = 0.08f * speedScale;
-            float breakAccel = 0.2f;
+            float brakeAccel = 0.2f;
             maxFall += 0.01f;
 
             // Pressing against the current motion adds the 0.2 brake on top of the acceleration.
             // For example, vx=2 while pressing left with scale 1 gives 2-0.2-0.08=1.72.
-            if (cLeft && vx > -maxSpeed) { if (vx > breakAccel) vx -= breakAccel; vx -= accel; }
-            else if (cRight && vx < maxSpeed) { if (vx < -breakAccel) vx += breakAccel; vx += accel; }
+            if (cLeft && vx > -maxSpeed) { if (vx > brakeAccel) vx -= brakeAccel; vx -= accel; }
+            else if (cRight && vx < maxSpeed) { if (vx < -brakeAccel) vx += brakeAccel; vx += accel; }
             else if (cLeft && vx > -maxSpeed) { vx -= accel * 0.2f; }
             else if (cRight && vx < maxSpeed) { vx += accel * 0.2f; }
             else if (vy == 0f)
             {
                 // With no input, friction is 0.2 per substep on the ground (vy==0) and 0.1 in the
                 // air. Speeds within that amount snap to 0.
-                if (vx > breakAccel) vx -= breakAccel;
-                else if (vx < -breakAccel) vx += breakAccel;
+                if (vx > brakeAccel) vx -= brakeAccel;
+                else if (vx < -brakeAccel) vx += brakeAccel;
                 else vx = 0f;
             }
             else
             {
-                if (vx > breakAccel * 0.5f) vx -= breakAccel * 0.5f;
-                else if (vx < -breakAccel * 0.5f) vx += breakAccel * 0.5f;
+                if (vx > brakeAccel * 0.5f) vx -= brakeAccel * 0.5f;
+                else if (vx < -brakeAccel * 0.5f) vx += brakeAccel * 0.5f;
                 else vx = 0f;
             }
 
@@ -807,7 +802,7 @@ namespace TerrariaBot
         {
             // A negative moveDir means left and a positive one means right; 0 means no horizontal
             // input.
-            bool ret = moveDir < 0f;
+            bool moveLeft = moveDir < 0f;
             bool moveRight = moveDir > 0f;
             speedScale *= _speedScale;
 
@@ -817,7 +812,7 @@ namespace TerrariaBot
             _jumpHeld = jumpPressed;
             // 3 次子步进
             for (int i = 0; i < 3; i++)
-                PhysicsSubstep(ret, moveRight, jumpPressed, controlDown, speedScale,
+                PhysicsSubstep(moveLeft, moveRight, jumpPressed, controlDown, speedScale,
                                ref x, ref y, ref _vx, ref _vy);
 
             // Releasing jump re-arms it, so the next pressed frame can start a new jump when
@@ -877,14 +872,14 @@ namespace TerrariaBot
                     if (tx < 0 || ty < 0 || tx >= _map.Width || ty >= _map.Height) continue;
                     int t = _map.TypeMap[tx, ty];
                     if (!IsTreeTile(t)) continue;
-                    int topOfThisColumn = ty;
+                    int trunkBase = ty;
                     // Follows the tree run toward higher row indexes to its last tree tile.
                     // Distance is Manhattan distance to that tile, so every tile of one run gives
                     // the same candidate.
-                    while (topOfThisColumn + 1 < _map.Height && IsTreeTile(_map.TypeMap[tx, topOfThisColumn + 1]))
-                        topOfThisColumn++;
-                    int dist = Math.Abs(tx - pcx) + Math.Abs(topOfThisColumn - pcy);
-                    if (dist < bestD) { bestD = dist; bestX = tx; bestY = topOfThisColumn; }
+                    while (trunkBase + 1 < _map.Height && IsTreeTile(_map.TypeMap[tx, trunkBase + 1]))
+                        trunkBase++;
+                    int dist = Math.Abs(tx - pcx) + Math.Abs(trunkBase - pcy);
+                    if (dist < bestD) { bestD = dist; bestX = tx; bestY = trunkBase; }
                 }
 
             if (bestX >= 0)
