@@ -7,7 +7,6 @@ namespace TerrariaBot;
 
 partial class Bot
 {
-    static readonly Random MainRand = Random.Shared;
     void EmitState(float x, float y)
     {
         try
@@ -28,7 +27,7 @@ partial class Bot
             }
             else
             {
-                // P1：优先用服务端返回的槽位（背包投影），避免 slot 列表不全导致只显示 0 项
+                // 优先用服务端返回的槽位（背包投影），避免 slot 列表不全导致只显示 0 项
                 if (_serverSlots.Any(kv => kv.Key < 50 && kv.Value > 0))
                 {
                     foreach (var kv in _serverSlots.OrderBy(kv => kv.Key))
@@ -40,14 +39,14 @@ partial class Bot
                         if (_inventory[i] > 0) items.Add((_inventory[i], ItemName(_inventory[i]), i));
                 }
             }
-            // P2：奔赴/追随目标
+            // 奔赴/追随目标
             string mode, targetText;
             lock (_stateLock) { mode = _mode; targetText = _targetText; }
             // 周围玩家（过滤名字为空的幽灵条目）
             var others = _players
-                .Where(kv => kv.Value.Item1 != null && kv.Value.Item1.Length > 0)
+                .Where(kv => kv.Value.name != null && kv.Value.name.Length > 0)
                 .OrderBy(kv => kv.Key).Take(30)
-                .Select(kv => new { id = kv.Key, name = kv.Value.Item1, x = (int)kv.Value.Item2, y = (int)kv.Value.Item3 })
+                .Select(kv => new { id = kv.Key, name = kv.Value.name, x = (int)kv.Value.x, y = (int)kv.Value.y })
                 .ToList();
             var o = new JsonObject
             {
@@ -134,7 +133,7 @@ partial class Bot
                     using (var passMs = new MemoryStream())
                     {
                         using (var w = new BinaryWriter(passMs, Encoding.UTF8, true))
-                            Proto.WriteString(w, _pass ?? "");
+                            Proto.WriteString(w, _pass);
                         Proto.SendPacket(_bw, 38, passMs.ToArray());
                     }
                     Console.WriteLine("[Bot] 🔑 服务器要求密码，已回包 38");
@@ -312,10 +311,7 @@ partial class Bot
                     }
                     Console.WriteLine("[Bot] 已请求出生点周边 3x3 区块地图 (A* 寻路)");
 
-                    bool ok = KeepAlive(myId, spawnX * 16f - 2f, spawnY * 16f - 42f, keepAliveSeconds);
-                    _spawnPX = spawnX * 16f - 2f;
-                    _spawnPY = spawnY * 16f - 42f;
-                    return ok;
+                    return KeepAlive(myId, _spawnPX, _spawnPY, keepAliveSeconds);
                 }
 
                 case 49:

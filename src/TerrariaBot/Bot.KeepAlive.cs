@@ -438,7 +438,7 @@ namespace TerrariaBot
             }
 
             // 遠すぎる場合はターゲットを保持したまま通常の方向へ
-            if (System.Math.Abs(dx) > 6 || dy > 6)
+            if (Math.Abs(dx) > 6 || dy > 6)
             {
                 if (!_mineSnake) mineDir = _manualMineDir;
                 return mineDir;

@@ -910,8 +910,8 @@ namespace TerrariaBot
                     // With no tree in range, the bot wanders. When its ticks run out it picks a
                     // random direction for 3 to 9 ticks, since the upper bound is exclusive. This
                     // method never decrements walkTicksLeft.
-                    walkDir = MainRand.Next(2) == 0 ? -1 : 1;
-                    walkTicksLeft = MainRand.Next(3, 10);
+                    walkDir = Random.Shared.Next(2) == 0 ? -1 : 1;
+                    walkTicksLeft = Random.Shared.Next(3, 10);
                 }
             }
         }
