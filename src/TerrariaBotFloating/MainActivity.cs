@@ -46,7 +46,7 @@ namespace TerrariaBotFloating
             PanelUpdater.Check();
 
             // 提前请求通知权限（Android 13+）
-            if ((int)Build.VERSION.SdkInt >= 33 && CheckSelfPermission(Android.Manifest.Permission.PostNotifications) != Android.Content.PM.Permission.Granted)
+            if (Build.VERSION.SdkInt >= BuildVersionCodes.Tiramisu && CheckSelfPermission(Android.Manifest.Permission.PostNotifications) != Android.Content.PM.Permission.Granted)
             {
                 // Any exception from the request is swallowed, so building the screen always
                 // continues.

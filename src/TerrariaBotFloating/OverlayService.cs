@@ -97,7 +97,7 @@ public class OverlayService : Service
     private void CreateChannel()
     {
         // Notification channels only exist from API 26; older builders take no channel id.
-        if ((int)Build.VERSION.SdkInt < 26) return;
+        if (Build.VERSION.SdkInt < BuildVersionCodes.O) return;
         var nm = (NotificationManager)GetSystemService(NotificationService);
         var ch = new NotificationChannel(CHANNEL_ID, "悬浮窗", NotificationImportance.Low);
         nm.CreateNotificationChannel(ch);
@@ -113,7 +113,7 @@ public class OverlayService : Service
         var kill = PendingIntent.GetService(this, 2, new Intent(this, typeof(OverlayService)).SetAction("stop"),
             PendingIntentFlags.Immutable | PendingIntentFlags.UpdateCurrent);
         Notification.Builder b;
-        if ((int)Build.VERSION.SdkInt >= 26)
+        if (Build.VERSION.SdkInt >= BuildVersionCodes.O)
             b = new Notification.Builder(this, CHANNEL_ID);
         else
             b = new Notification.Builder(this);
@@ -169,7 +169,7 @@ public class OverlayService : Service
         _web.SetWebViewClient(new PanelClient());   // ★ OnPageFinished 注入窗口控制脚本
 
         _container = new FrameLayout(this);
-        _container.AddView(_web, new FrameLayout.LayoutParams(-1, -1));
+        _container.AddView(_web, new FrameLayout.LayoutParams(ViewGroup.LayoutParams.MatchParent, ViewGroup.LayoutParams.MatchParent));
         _container.SetBackgroundColor(Android.Graphics.Color.Rgb(0x0c, 0x0e, 0x13)); // ★ 容器也设深底，避免露白
 
         // ★ 右下角加 ⤡ 拉伸手柄 —— 在 WebView 之上，覆盖它右下角
@@ -184,19 +184,18 @@ public class OverlayService : Service
         // ShowInput clears it.
         _lp = new WindowManagerLayoutParams(
             W, H,
-            (int)Build.VERSION.SdkInt >= 26 ? WindowManagerTypes.ApplicationOverlay : WindowManagerTypes.Phone,
+            Build.VERSION.SdkInt >= BuildVersionCodes.O ? WindowManagerTypes.ApplicationOverlay : WindowManagerTypes.Phone,
             WindowManagerFlags.NotFocusable, Android.Graphics.Format.Opaque)
         { Gravity = GravityFlags.Top | GravityFlags.Start, X = 0, Y = 0, Title = "Terraria Bot 面板" };
 
         // ★ 原生容器层拖拽感应区：透明 View 叠在顶部拖拽带上，用 RawX/RawY 屏幕绝对坐标处理拖拽；右侧让给缩放手柄
-        float l = this.Resources!.DisplayMetrics!.Density;
         _dragHandle = new View(this);
         _dragHandle.SetBackgroundColor(Android.Graphics.Color.Transparent);
         _dragHandle.SetOnTouchListener(new DragHandleTouch(this));
         // The strip spans the top edge minus 110 dp, leaving the right part free, and is at least
         // 40 px wide. At density 2.75 and W 665 it is 665-302 = 363 px wide and 60 px tall. Added
         // last, it lies above both other views.
-        _container.AddView(_dragHandle, new FrameLayout.LayoutParams(Math.Max(40, W - (int)(110f*l)), (int)(22f*l), GravityFlags.Start|GravityFlags.Top));
+        _container.AddView(_dragHandle, new FrameLayout.LayoutParams(Math.Max(40, W - (int)(110f*density)), (int)(22f*density), GravityFlags.Start|GravityFlags.Top));
         // AddView can throw, for example if the permission is withdrawn; the service then stops,
         // and _visible stays false.
         try { _wm.AddView(_container, _lp); _visible = true; }
@@ -275,7 +274,7 @@ public class OverlayService : Service
                 _lp.X = x; _lp.Y = y; _fx = x; _fy = y;
                 bool mini = _lp.Width == (int)(220f * dm.Density) && _lp.Height == (int)(36f * dm.Density);   // SetMini 的迷你条不动
                 if (_grip != null && !mini) _grip.Visibility = ViewStates.Visible; // 兜底恢复 ⤡ 手柄可见
-                if (_dragHandle != null && !mini) { var ldh=this.Resources!.DisplayMetrics!.Density; _dragHandle.LayoutParameters=new FrameLayout.LayoutParams(Math.Max(40,_lp.Width-(int)(110f*ldh)),(int)(22f*ldh),GravityFlags.Start|GravityFlags.Top); } // 含 Grip 避让
+                if (_dragHandle != null && !mini) { _dragHandle.LayoutParameters=new FrameLayout.LayoutParams(Math.Max(40,_lp.Width-(int)(110f*dm.Density)),(int)(22f*dm.Density),GravityFlags.Start|GravityFlags.Top); } // 含 Grip 避让
                 try { _wm.UpdateViewLayout(_container, _lp); } catch { }
                 Diag($"越界自钳 → @({_lp.X},{_lp.Y}) {_lp.Width}x{_lp.Height}");
             }
@@ -330,7 +329,7 @@ public class OverlayService : Service
             if (_grip != null) _grip.Visibility = ViewStates.Gone; // 迷你条不显示缩放手柄
             // On the bar the drag strip covers only the left 52 dp and the full bar height, which
             // leaves the rest of the bar to the page.
-            if (_dragHandle != null) { var ldh=this.Resources!.DisplayMetrics!.Density; _dragHandle.LayoutParameters=new FrameLayout.LayoutParams((int)(52f*ldh),mh,GravityFlags.Start|GravityFlags.Top); } // 窄拖拽区
+            if (_dragHandle != null) { _dragHandle.LayoutParameters=new FrameLayout.LayoutParams((int)(52f*d),mh,GravityFlags.Start|GravityFlags.Top); } // 窄拖拽区
         }, null);
     }
 
@@ -348,7 +347,7 @@ public class OverlayService : Service
             if (_grip != null) _grip.Visibility = ViewStates.Visible; // 恢复 ⤡ 手柄
             // The strip width is taken from the current width, with the same 110 dp gap for the
             // grip as in ShowOverlay.
-            if (_dragHandle != null) { var ldh=this.Resources!.DisplayMetrics!.Density; _dragHandle.LayoutParameters=new FrameLayout.LayoutParams(Math.Max(40,_lp.Width-(int)(110f*ldh)),(int)(22f*ldh),GravityFlags.Start|GravityFlags.Top); } // 恢复头部大拖拽区（右侧让给 Grip）
+            if (_dragHandle != null) { var density=this.Resources!.DisplayMetrics!.Density; _dragHandle.LayoutParameters=new FrameLayout.LayoutParams(Math.Max(40,_lp.Width-(int)(110f*density)),(int)(22f*density),GravityFlags.Start|GravityFlags.Top); } // 恢复头部大拖拽区（右侧让给 Grip）
         }, null);
     }
 
@@ -383,9 +382,9 @@ public class OverlayService : Service
         if (_web == null) return;
         // The ratio is only stored, clamped to [0.5, 1.5], so 2.0 becomes 1.5. Nothing is stored
         // before a WebView exists.
-        _scalePct = Math.Clamp(ratio, 0.50f, 1.50f);
+        _scale = Math.Clamp(ratio, 0.50f, 1.50f);
     }
-    public float GetScale() { return _scalePct; }
+    public float GetScale() { return _scale; }
 
     // ★ 拖拽单帧 coalesce 节拍：调度一次；间隔内重复 touch MOVE 只覆盖 _dragPending* 不叠加
     private void ScheduleDragCommit() {
@@ -433,7 +432,7 @@ public class OverlayService : Service
     /// </summary>
     public override IBinder? OnBind(Intent? intent) => null;
 
-    private float _scalePct = 1.0f;   // ★ 当前缩放比例（[0.50,1.50]）
+    private float _scale = 1.0f;   // ★ 当前缩放比例（[0.50,1.50]）
     private int _prevClampW = -1, _prevClampH = -1;                   // ★ ClampToScreenIfOut 上次钳制时的尺寸
 
     /// <summary>
@@ -576,7 +575,7 @@ public class OverlayService : Service
             // that the bridge exists, so the page also works outside the overlay.
             view!.EvaluateJavascript(@"
                   (function(){
-                    // ★ 抖动修复 v4：拖动已由原生 DragHandleTouch（RawX/RawY 屏幕绝对坐标）接管，
+                    // ★ 拖动已由原生 DragHandleTouch（RawX/RawY 屏幕绝对坐标）接管，
                     //   HTML 的 .dragbar/.mini-bar 视觉保留，但不再注入 JS touchmove 拖拽（那条链路是抖动根因）。
                     //   这里 JS 只保留窗口控制按钮。
                     window.winClose = function(){ if (window.AndroidBridge) window.AndroidBridge.hide(); };
