@@ -690,7 +690,7 @@ namespace TerrariaBot
                                   bool fallThrough, out bool grounded)
         {
             grounded = false;
-            const float maxVelY = 16f;
+            const float maxStepDist = 16f;
             float dist = (float)Math.Sqrt(vx * vx + vy * vy);
             if (dist > 0f)
             {
@@ -705,7 +705,7 @@ namespace TerrariaBot
                 while (distLeft > 0f)
                 {
                     float stepDist = distLeft;
-                    if (stepDist > maxVelY) stepDist = maxVelY;
+                    if (stepDist > maxStepDist) stepDist = maxStepDist;
                     distLeft -= stepDist;
                     vx = velDirX * stepDist;
                     vy = velDirY * stepDist;
@@ -862,11 +862,11 @@ namespace TerrariaBot
             // near the feet.
             int pcx = (int)((myX + 8) / 16);
             int pcy = (int)((myY + 40) / 16);
-            const int RG = 20;
+            const int ChopRange = 20;
             int bestX = -1, bestY = -1, bestD = int.MaxValue;
 
-            for (int dy = -RG; dy <= RG; dy++)
-                for (int dx = -RG; dx <= RG; dx++)
+            for (int dy = -ChopRange; dy <= ChopRange; dy++)
+                for (int dx = -ChopRange; dx <= ChopRange; dx++)
                 {
                     int tx = pcx + dx, ty = pcy + dy;
                     if (tx < 0 || ty < 0 || tx >= _map.Width || ty >= _map.Height) continue;
