@@ -50,6 +50,7 @@ public class OverlayService : Service
     private bool _visible;
     private const string CHANNEL_ID = "web_overlay";
     private const int NOTIFY_ID = 3001;
+    private const float MINI_W_DP = 220f, MINI_H_DP = 36f;   // 迷你条尺寸（dp），SetMini 与越界自钳共用
 
     // ★ 缩放：右下角拉伸手柄，拖手柄改窗口宽高
     private View? _grip;       // ⤡ 缩放手柄
@@ -272,7 +273,7 @@ public class OverlayService : Service
             {
                 _prevClampW = _lp.Width; _prevClampH = _lp.Height;
                 _lp.X = x; _lp.Y = y; _fx = x; _fy = y;
-                bool mini = _lp.Width == (int)(220f * dm.Density) && _lp.Height == (int)(36f * dm.Density);   // SetMini 的迷你条不动
+                bool mini = _lp.Width == (int)(MINI_W_DP * dm.Density) && _lp.Height == (int)(MINI_H_DP * dm.Density);   // SetMini 的迷你条不动
                 if (_grip != null && !mini) _grip.Visibility = ViewStates.Visible; // 兜底恢复 ⤡ 手柄可见
                 if (_dragHandle != null && !mini) { _dragHandle.LayoutParameters=new FrameLayout.LayoutParams(Math.Max(40,_lp.Width-(int)(110f*dm.Density)),(int)(22f*dm.Density),GravityFlags.Start|GravityFlags.Top); } // 含 Grip 避让
                 try { _wm.UpdateViewLayout(_container, _lp); } catch { }
@@ -316,7 +317,7 @@ public class OverlayService : Service
             if (_fullW <= 0) { _fullW = _lp.Width; _fullH = _lp.Height; }
             float d = this.Resources!.DisplayMetrics!.Density;
             // The bar is 220x36 dp, for example 605x99 px at density 2.75.
-            int mw = (int)(220f * d), mh = (int)(36f * d);
+            int mw = (int)(MINI_W_DP * d), mh = (int)(MINI_H_DP * d);
             if (mw == _lp.Width && mh == _lp.Height) return;   // 防重复调用时反复摇窗口
             _lp.Width = mw; _lp.Height = mh;
             var dm = this.Resources!.DisplayMetrics!;
