@@ -70,7 +70,7 @@ namespace TerrariaBot
             w.Write((short)_myPid);
             w.Write(tx); w.Write(ty);
             w.Write((byte)0);
-            Proto.SendPacket(_bw!, 65, ms.ToArray());
+            Proto.SendPacket(_bw, 65, ms.ToArray());
         }
 
         /// <summary>
@@ -165,14 +165,14 @@ namespace TerrariaBot
             int[] AXES = { 10, 3506, -16 };
             int[] PICKAXES = { 1, 3509, -13 };
 
-            foreach (var kv in _serverSlots!)
+            foreach (var kv in _serverSlots)
             {
                 if (kv.Key < 0 || kv.Key > 9 || kv.Value <= 0) continue;
                 if (wantAxe && kv.Value == 10) return kv.Key;
                 if (!wantAxe && kv.Value == 1) return kv.Key;
             }
 
-            foreach (var kv in _serverSlots!)
+            foreach (var kv in _serverSlots)
             {
                 if (kv.Key < 0 || kv.Key > 9 || kv.Value <= 0) continue;
                 if (wantAxe && AXES.Contains(kv.Value)) return kv.Key;
@@ -565,7 +565,7 @@ namespace TerrariaBot
         {
             // upY and downY track the highest upward and the lowest downward correction made so
             // far, so each tile can only push the body further.
-            float ovX = x, ovY = y, upY = y, downY = y; float resVX = vx, resVY = vy;
+            float startX = x, startY = y, upY = y, downY = y; float resVX = vx, resVY = vy;
             float resX = x, resY = y;
 
             // The tile range and loop bounds match TileCollision, so the last clamped row and
@@ -648,12 +648,12 @@ namespace TerrariaBot
                 }
 
             // second pass: tile collision with corrections
-            float wantedVX = resX - ovX;
+            float wantedVX = resX - startX;
             // resX still equals x here, so the probe moves only vertically. It re-runs the
             // vertical correction from the original position through TileCollision to see whether
             // a wall or ceiling limits it.
-            float wantedVY = resY - ovY;
-            float probeX = ovX, probeY = ovY, probeVX = wantedVX, probeVY = wantedVY;
+            float wantedVY = resY - startY;
+            float probeX = startX, probeY = startY, probeVX = wantedVX, probeVY = wantedVY;
             bool probeDown = false, probeUp = false;
             TileCollision(ref probeX, ref probeY, ref probeVX, ref probeVY, 20, 42, false, false, ref probeDown, ref probeUp);
             // This case means the upward lift was cut short. The lost amount moves x along the
@@ -662,17 +662,17 @@ namespace TerrariaBot
             if (probeVY > wantedVY)
             {
                 float diff = wantedVY - probeVY;
-                resY = ovY + probeVY;
-                if (sloped[1]) resX = ovX - diff;
-                if (sloped[2]) resX = ovX + diff;
+                resY = startY + probeVY;
+                if (sloped[1]) resX = startX - diff;
+                if (sloped[2]) resX = startX + diff;
                 resVX = 0f; resVY = 0f;
             }
             else if (probeVY < wantedVY)
             {
                 float diff = probeVY - wantedVY;
-                resY = ovY + probeVY;
-                if (sloped[3]) resX = ovX - diff;
-                if (sloped[4]) resX = ovX + diff;
+                resY = startY + probeVY;
+                if (sloped[3]) resX = startX - diff;
+                if (sloped[4]) resX = startX + diff;
                 resVX = 0f; resVY = 0f;
             }
             // Position and velocity are written together. Velocity is zeroed whenever the probe
