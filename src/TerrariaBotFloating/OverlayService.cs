@@ -218,7 +218,7 @@ public class OverlayService : Service
     {
         // Each sink has its own try, so a failure in logcat, the file or the page never stops the
         // others or reaches the caller.
-        try { global::Android.Util.Log.Info("TerrariaBotFloating", "[diag] " + m); } catch { }
+        try { Android.Util.Log.Info("TerrariaBotFloating", "[diag] " + m); } catch { }
         try { System.IO.File.AppendAllText(System.IO.Path.Combine(Android.App.Application.Context.FilesDir.AbsolutePath, "overlay_diag.txt"), DateTime.Now.ToString("HH:mm:ss.fff") + " " + m + "\n"); } catch { }
         try {
             // Backslashes are escaped first so the escapes added for quotes are not doubled. Line
@@ -440,12 +440,12 @@ public class OverlayService : Service
     /// Clearing NotFocusable lets the overlay take focus so the soft keyboard can type into the
     /// WebView. HideInput sets the flag again; until then the overlay keeps key focus.
     /// </summary>
-    public void ShowInput() { Android.App.Application.SynchronizationContext.Post(_ => { try { if (_lp == null || _wm == null || _container == null) return; _lp.Flags &= ~WindowManagerFlags.NotFocusable; _wm.UpdateViewLayout(_container, _lp); _web?.RequestFocus(); (GetSystemService(Android.Content.Context.InputMethodService) as global::Android.Views.InputMethods.InputMethodManager)?.ShowSoftInput(_web, global::Android.Views.InputMethods.ShowFlags.Forced); } catch { } }, null); }
+    public void ShowInput() { Android.App.Application.SynchronizationContext.Post(_ => { try { if (_lp == null || _wm == null || _container == null) return; _lp.Flags &= ~WindowManagerFlags.NotFocusable; _wm.UpdateViewLayout(_container, _lp); _web?.RequestFocus(); (GetSystemService(Android.Content.Context.InputMethodService) as Android.Views.InputMethods.InputMethodManager)?.ShowSoftInput(_web, Android.Views.InputMethods.ShowFlags.Forced); } catch { } }, null); }
     /// <summary>
     /// The keyboard is hidden using the WebView's window token before the window is made
     /// non-focusable again.
     /// </summary>
-    public void HideInput() { Android.App.Application.SynchronizationContext.Post(_ => { try { if (_lp == null || _wm == null || _container == null) return; (GetSystemService(Android.Content.Context.InputMethodService) as global::Android.Views.InputMethods.InputMethodManager)?.HideSoftInputFromWindow(_web?.WindowToken, global::Android.Views.InputMethods.HideSoftInputFlags.None); _lp.Flags |= WindowManagerFlags.NotFocusable; _wm.UpdateViewLayout(_container, _lp); } catch { } }, null); }
+    public void HideInput() { Android.App.Application.SynchronizationContext.Post(_ => { try { if (_lp == null || _wm == null || _container == null) return; (GetSystemService(Android.Content.Context.InputMethodService) as Android.Views.InputMethods.InputMethodManager)?.HideSoftInputFromWindow(_web?.WindowToken, Android.Views.InputMethods.HideSoftInputFlags.None); _lp.Flags |= WindowManagerFlags.NotFocusable; _wm.UpdateViewLayout(_container, _lp); } catch { } }, null); }
 
     // ★ 缩放手柄（⤡）：Canvas 绘制的透明 View，覆盖 _container 右下角；
     //   OnDraw 里绘制 3 条斜线，透明背景。由 ResizeTouch 处理触摸，调 ResizeWindow 改窗口宽高。
@@ -453,17 +453,17 @@ public class OverlayService : Service
         /// <summary>
         /// A semi-transparent white stroke, 2 dp wide, shared by all three lines.
         /// </summary>
-        private readonly global::Android.Graphics.Paint _paint;
-        public ResizeGrip(global::Android.Content.Context ctx) : base(ctx) {
+        private readonly Android.Graphics.Paint _paint;
+        public ResizeGrip(Android.Content.Context ctx) : base(ctx) {
             float d = Resources!.DisplayMetrics!.Density;
-            _paint = new global::Android.Graphics.Paint { Color = global::Android.Graphics.Color.Argb(170, 255, 255, 255), StrokeWidth = 2f*d, AntiAlias = true };
-            SetBackgroundColor(global::Android.Graphics.Color.Transparent);
+            _paint = new Android.Graphics.Paint { Color = Android.Graphics.Color.Argb(170, 255, 255, 255), StrokeWidth = 2f*d, AntiAlias = true };
+            SetBackgroundColor(Android.Graphics.Color.Transparent);
         }
         /// <summary>
         /// Draws three parallel diagonals across the bottom-right corner at 5, 11 and 17 dp from
         /// it, for example 10, 22 and 34 px at density 2.
         /// </summary>
-        protected override void OnDraw(global::Android.Graphics.Canvas canvas) {
+        protected override void OnDraw(Android.Graphics.Canvas canvas) {
             float d = Resources!.DisplayMetrics!.Density;
             float w = Width, h = Height;
             // 3 条斜线
@@ -549,17 +549,17 @@ public class OverlayService : Service
         /// JavascriptInterface makes the method callable from page script, and Export gives the
         /// Java-side name the page uses.
         /// </summary>
-        [global::Android.Webkit.JavascriptInterface]
+        [Android.Webkit.JavascriptInterface]
         [Java.Interop.Export("hide")] public void Hide() { _svc.HideOverlay(); }
-        [global::Android.Webkit.JavascriptInterface]
+        [Android.Webkit.JavascriptInterface]
         [Java.Interop.Export("setMini")] public void SetMini() { _svc.SetMini(); }
-        [global::Android.Webkit.JavascriptInterface]
+        [Android.Webkit.JavascriptInterface]
         [Java.Interop.Export("setFull")] public void SetFull() { _svc.SetFull(); }
-        [global::Android.Webkit.JavascriptInterface]
+        [Android.Webkit.JavascriptInterface]
         [Java.Interop.Export("showInput")] public void ShowInput() { _svc.ShowInput(); }
-        [global::Android.Webkit.JavascriptInterface]
+        [Android.Webkit.JavascriptInterface]
         [Java.Interop.Export("hideInput")] public void HideInput() { _svc.HideInput(); }
-        [global::Android.Webkit.JavascriptInterface]
+        [Android.Webkit.JavascriptInterface]
         [Java.Interop.Export("setScale")] public void SetScale(float ratio) { _svc.SetScale(ratio); }
     }
 
@@ -568,7 +568,7 @@ public class OverlayService : Service
         /// <summary>
         /// Runs after every page load, so a reload gets the window functions defined again.
         /// </summary>
-        public override void OnPageFinished(global::Android.Webkit.WebView? view, string? url)
+        public override void OnPageFinished(Android.Webkit.WebView? view, string? url)
         {
             base.OnPageFinished(view, url);
             // winClose and winMin both hide the window. collapse and expand toggle the body's
