@@ -196,7 +196,7 @@ public class OverlayService : Service
         // The strip spans the top edge minus 110 dp, leaving the right part free, and is at least
         // 40 px wide. At density 2.75 and W 665 it is 665-302 = 363 px wide and 60 px tall. Added
         // last, it lies above both other views.
-        _container.AddView(_dragHandle, new FrameLayout.LayoutParams(Math.Max(40, W - (int)(110f*density)), (int)(22f*density), GravityFlags.Start|GravityFlags.Top));
+        _container.AddView(_dragHandle, DragStripParams(W));
         // AddView can throw, for example if the permission is withdrawn; the service then stops,
         // and _visible stays false.
         try { _wm.AddView(_container, _lp); _visible = true; }
@@ -211,6 +211,13 @@ public class OverlayService : Service
         // fetch it fresh.
         _web.LoadUrl("http://127.0.0.1:3001/");
         StartBeat();
+    }
+
+    // 全尺寸窗口的头部拖拽带：顶边减去右侧 110dp（让给 Grip），至少 40px 宽，22dp 高
+    private FrameLayout.LayoutParams DragStripParams(int windowW)
+    {
+        float density = this.Resources!.DisplayMetrics!.Density;
+        return new FrameLayout.LayoutParams(Math.Max(40, windowW - (int)(110f*density)), (int)(22f*density), GravityFlags.Start|GravityFlags.Top);
     }
 
     // ★ 诊断：写到 app 私有 files/overlay_diag.txt（不依赖 logcat 抓取）
@@ -275,7 +282,7 @@ public class OverlayService : Service
                 _lp.X = x; _lp.Y = y; _fx = x; _fy = y;
                 bool mini = _lp.Width == (int)(MINI_W_DP * dm.Density) && _lp.Height == (int)(MINI_H_DP * dm.Density);   // SetMini 的迷你条不动
                 if (_grip != null && !mini) _grip.Visibility = ViewStates.Visible; // 兜底恢复 ⤡ 手柄可见
-                if (_dragHandle != null && !mini) { _dragHandle.LayoutParameters=new FrameLayout.LayoutParams(Math.Max(40,_lp.Width-(int)(110f*dm.Density)),(int)(22f*dm.Density),GravityFlags.Start|GravityFlags.Top); } // 含 Grip 避让
+                if (_dragHandle != null && !mini) { _dragHandle.LayoutParameters=DragStripParams(_lp.Width); } // 含 Grip 避让
                 try { _wm.UpdateViewLayout(_container, _lp); } catch { }
                 Diag($"越界自钳 → @({_lp.X},{_lp.Y}) {_lp.Width}x{_lp.Height}");
             }
@@ -346,9 +353,9 @@ public class OverlayService : Service
                 try { _wm.UpdateViewLayout(_container, _lp); } catch { }
             }
             if (_grip != null) _grip.Visibility = ViewStates.Visible; // 恢复 ⤡ 手柄
-            // The strip width is taken from the current width, with the same 110 dp gap for the
-            // grip as in ShowOverlay.
-            if (_dragHandle != null) { var density=this.Resources!.DisplayMetrics!.Density; _dragHandle.LayoutParameters=new FrameLayout.LayoutParams(Math.Max(40,_lp.Width-(int)(110f*density)),(int)(22f*density),GravityFlags.Start|GravityFlags.Top); } // 恢复头部大拖拽区（右侧让给 Grip）
+            // The strip width is taken from the current width, through the same DragStripParams as
+            // in ShowOverlay.
+            if (_dragHandle != null) { _dragHandle.LayoutParameters=DragStripParams(_lp.Width); } // 恢复头部大拖拽区（右侧让给 Grip）
         }, null);
     }
 
